@@ -1,0 +1,52 @@
+namespace DORVILOR.License.Commands;
+
+/// <summary>Чем кончился разбор подписи. Станция по этому разными словами говорит о причине отказа.</summary>
+public enum CommandSignatureState
+{
+    /// <summary>Знака нет: приказ пришёл в старом формате или не подписан.</summary>
+    Unsigned,
+
+    /// <summary>Сошлось всё: команда, машина, время, владелец и разрешение.</summary>
+    Valid,
+
+    /// <summary>Сама подпись не сошлась: подделка, ручная правка или битый перенос.</summary>
+    BadSignature,
+
+    /// <summary>Время отправки раньше начала действия разрешения.</summary>
+    PermitNotYetValid,
+
+    /// <summary>Разрешение кончилось к моменту отправки.</summary>
+    PermitExpired,
+
+    /// <summary>Разрешение не подписано владельцем или не разбирается.</summary>
+    BadPermit,
+
+    /// <summary>Сама подпись не разбирается: ячейка повреждена или написана в чужом формате.</summary>
+    Malformed
+}
+
+/// <summary>
+/// Результат <see cref="CommandSignature.Verify"/>. Поля про оператора и разрешение заполняются
+/// только там, где удалось прочитать разрешение: программа, которой на эту команду верить не нужно,
+/// тоже должна уметь показать, чья она и под какое разрешение.
+/// </summary>
+public sealed record CommandVerdict(
+    CommandSignatureState State,
+    string Detail,
+    string OperatorName = "",
+    string OperatorKeyId = "",
+    DateTime? PermitNotAfterUtc = null,
+    DateTime? SignedAtUtc = null,
+    string SignatureId = "")
+{
+    /// <summary>
+    /// Valid says nothing about age or repeats; CommandPolicy checks those separately.
+    /// </summary>
+    public bool IsValid => State is CommandSignatureState.Valid;
+
+    /// <summary>
+    /// This is true for every state except Unsigned, including Malformed and BadPermit. It means an
+    /// envelope was found, not that it checked out.
+    /// </summary>
+    public bool IsSigned => State is not CommandSignatureState.Unsigned;
+}
