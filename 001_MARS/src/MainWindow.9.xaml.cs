@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using MARS.Constants;
+using static MARS.Constants;
 using MARS.Dialogs;
 using MARS.Models;
 using MARS.Services;

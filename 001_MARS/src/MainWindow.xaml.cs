@@ -11,7 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
-using MARS.Constants;
+using static MARS.Constants;
 using MARS.Dialogs;
 using MARS.Models;
 using MARS.Services;

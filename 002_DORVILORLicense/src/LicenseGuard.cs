@@ -40,7 +40,7 @@ public sealed class LicenseGuard
 
     public static LicenseGuard ForProduct(string product) => new(
         product,
-        new BaserowKeySource("https://keys.example", "BASEROW_API_TOKEN", 217),
+        new BaserowKeySource(LicenseConfig.BaserowUrl, LicenseConfig.BaserowReadToken, LicenseConfig.BaserowKeysTableId),
         new FileLicenseCacheStore(product),
         PublicKeyPem);
 
@@ -68,7 +68,7 @@ public sealed class LicenseGuard
         var localNow = _localUtc();
         var cache = _cache.Load();
 
-        if (fetched.Outcome == SourceOutcome.Ok)
+        if (fetched.Outcome == SourceOutcome.Answered)
         {
             // The server's time is preferred, so a wrong local clock does not decide the online
             // check.

@@ -61,7 +61,7 @@ public static class ReleaseFolder
     /// <summary>
     /// Скачанный и проверенный манифест или текст ошибки.
     /// </summary>
-    public static async Task<(ReleaseManifest? Manifest, string? Error)> LoadAsync(string product, string? version, CancellationToken ct = default)
+    public static async Task<(ReleaseManifest? Manifest, string? Error)> LoadAsync(string product, string? version = null, CancellationToken ct = default)
     {
         // Without a version the latest manifest is loaded. With one, Check also requires the
         // manifest to carry that same version.

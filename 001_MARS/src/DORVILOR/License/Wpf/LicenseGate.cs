@@ -148,7 +148,7 @@ public static class LicenseGate
             r = Adjust(r);
             LastReason = r.Reason;
             dispatcher.BeginInvoke(() => Apply(r.Allowed));
-        }));
+        }, CancellationToken.None));
     }
 
     static void Apply(bool allowed)
@@ -222,7 +222,7 @@ public static class LicenseGate
     sealed class NoAnswerSource : IKeySource
     {
         public Task<SourceResult> FetchAsync(CancellationToken ct) =>
-            Task.FromResult(new SourceResult(SourceOutcome.TransportError, Array.Empty<string>(), null, "не дождались ответа"));
+            Task.FromResult(new SourceResult(SourceOutcome.Unreachable, Array.Empty<string>(), null, "не дождались ответа"));
     }
 
     /// <summary>Строка текста окна 404, по центру.</summary>
