@@ -1,4 +1,3 @@
-using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using DORVILOR.License;
@@ -50,25 +49,20 @@ public class LicenseStoreAndSourceTests
         }
     }
 
-    // ParsePage is internal; it is reached without a network through reflection.
-    static readonly Func<string, List<string>, string?> ParsePage = typeof(BaserowKeySource)
-        .GetMethod("ParsePage", BindingFlags.NonPublic | BindingFlags.Static)!
-        .CreateDelegate<Func<string, List<string>, string?>>();
-
     [Fact]
     public void BaserowPageGivesTrimmedKeyCellsAndTheNextPage()
     {
         var cells = new List<string>();
 
-        var next = ParsePage("""
+        var next = BaserowKeySource.ParsePage("""
             {"next": "https://keys.example/api/database/rows/table/217/?page=2",
              "results": [{"Ключ": " K1 "}, {"Ключ": " "}, {"Ключ": 5}, {"Ключ": null}, {"Имя": "x"}, "K9", {"Ключ": "K2"}]}
             """, cells);
 
         Assert.Equal(["K1", "K2"], cells);
         Assert.Equal("https://keys.example/api/database/rows/table/217/?page=2", next);
-        Assert.Null(ParsePage("""{"next": null, "results": []}""", cells));
-        Assert.Null(ParsePage("""{"results": []}""", cells));
+        Assert.Null(BaserowKeySource.ParsePage("""{"next": null, "results": []}""", cells));
+        Assert.Null(BaserowKeySource.ParsePage("""{"results": []}""", cells));
     }
 
     [Theory]
@@ -76,5 +70,5 @@ public class LicenseStoreAndSourceTests
     [InlineData("""{"results": {}}""")]
     [InlineData("""[]""")]
     public void BaserowPageWithoutAResultsListThrows(string json) =>
-        Assert.Throws<JsonException>(() => ParsePage(json, []));
+        Assert.Throws<JsonException>(() => BaserowKeySource.ParsePage(json, []));
 }
