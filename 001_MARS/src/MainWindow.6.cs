@@ -12,7 +12,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using Dorvilor.Baserow;
-using Dorvilor.Scanner;
 using WindowsProcess = System.Diagnostics.Process;
 using MARS.Dialogs;
 using MARS.Models;

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Reflection;
 using Dorvilor.Baserow;
-using Dorvilor.Scanner;
 using Path = System.IO.Path;
 
 namespace MARS.Services;
