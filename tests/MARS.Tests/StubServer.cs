@@ -52,7 +52,8 @@ public sealed class StubServer : IAsyncLifetime
     public async Task DisposeAsync()
     {
         if (_app is not null) await _app.DisposeAsync();
-        Directory.Delete(_root, true);
+        try { Directory.Delete(_root, true); }
+        catch (IOException) { } // MARS's log may still be writing there from another test collection
     }
 }
 
