@@ -410,4 +410,12 @@ public partial class MainWindow
         }
         catch (Exception ex) { Log.Error("live перед командой", ex); }
     }
+
+    /// <summary>Строка списка устройств вкладки «Расписание»: устройство и «клиент · точка».</summary>
+    public sealed class SchedDeviceItem(Device source, string client, string site)
+    {
+        public Device Source { get; } = source;
+        public string Name => Source.Name;
+        public string Subtitle { get; } = client + " · " + site;
+    }
 }

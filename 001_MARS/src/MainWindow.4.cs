@@ -7,8 +7,6 @@ using MARS.Core;
 using MARS.Models;
 using MARS.Services;
 using MARS.UI;
-using MARS.UI.Dialogs;
-using MARS.UI.Tabs;
 
 namespace MARS
 {

@@ -18,7 +18,6 @@ using MARS.Dialogs;
 using MARS.Models;
 using MARS.Services;
 using MARS.UI;
-using MARS.Wizards;
 
 namespace MARS;
 

@@ -11,7 +11,6 @@ using System.Linq;
 using MARS.Dialogs;
 using MARS.Models;
 using MARS.Services;
-using MARS.Updates;
 using MARS.UI;
 
 namespace MARS;

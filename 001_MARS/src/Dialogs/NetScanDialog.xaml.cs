@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Windows;
 using System.Windows.Media;
@@ -64,7 +65,7 @@ public partial class NetScanDialog : Window
     }
 
     /// <summary>Ответ агента на запрос скана.</summary>
-    public sealed record ScanAnswer(bool Ok, string Message, NetScanReport? Report);
+    public sealed record ScanAnswer(bool Ok, string Message, NetScanReport? Report = null);
 
     /// <summary>Действия, которые делает MainWindow — он владеет соединением с агентом.</summary>
     public sealed class Api
