@@ -65,8 +65,8 @@ public sealed class NorlalorIncident
 /// </summary>
 public sealed class NorlalorStatusService : IDisposable
 {
-    public const string StateUrl = "https://status.dodois.io/state.json";
-    public const string ConfigUrl = "https://status.dodois.io/config.json";
+    public static string StateUrl => Environment.GetEnvironmentVariable("MARS_STATUS_STATE_URL") ?? "https://status.dodois.io/state.json";
+    public static string ConfigUrl => Environment.GetEnvironmentVariable("MARS_STATUS_CONFIG_URL") ?? "https://status.dodois.io/config.json";
     public const string PageUrl = "https://status.dodois.io/#/events-history";
 
     /// <summary>Россия — код страны в countryIds.</summary>

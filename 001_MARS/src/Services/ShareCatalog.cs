@@ -9,7 +9,7 @@ namespace MARS.Services;
 /// </summary>
 public static class ShareCatalog
 {
-    private const string Host = "https://files.example";
+    private static string Host => Environment.GetEnvironmentVariable("MARS_FILES_HOST") ?? "https://files.example";
     private const string ShareRoot = "/public.php/dav/files/d/";
     private const int MaxDepth = 3;
     private const int MaxFolders = 40;

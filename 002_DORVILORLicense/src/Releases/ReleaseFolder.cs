@@ -18,7 +18,7 @@ public static class ReleaseFolder
     /// <summary>Токен публичной папки обновлений.</summary>
     public const string ShareToken = "SHARE_TOKEN";
 
-    public const string Host = "https://updates.example";
+    public static string Host => Environment.GetEnvironmentVariable("MARS_UPDATES_HOST") ?? "https://updates.example";
 
     /// <summary>Расширение файла подписи рядом с манифестом: update-ktoid.json.sig.</summary>
     public const string SignatureExtension = ".sig";
