@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Net.Http;
 using System.Text;
@@ -51,7 +52,7 @@ public static class ReleaseCatalog
     }
 
     /// <summary>Таблица выпусков есть в настройках (BaserowFor даёт null, если нет).</summary>
-    public static bool IsConfigured(BaserowSheets? sheets) => sheets is not null;
+    public static bool IsConfigured([NotNullWhen(true)] BaserowSheets? sheets) => sheets is not null;
 
     public static async Task<ReleaseRow?> ReadAsync(BaserowSheets sheets, string product)
     {
