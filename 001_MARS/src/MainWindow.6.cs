@@ -12,13 +12,11 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Newtonsoft.Json.Linq;
 using Dorvilor.Baserow;
-using Dorvilor.Scanner;
 using WindowsProcess = System.Diagnostics.Process;
 using MARS.Dialogs;
 using MARS.Models;
 using MARS.Services;
 using MARS.UI;
-using MARS.Wizards;
 
 namespace MARS;
 
