@@ -303,6 +303,15 @@ namespace MARS
                 : (string.IsNullOrWhiteSpace(machine) ? "агент не привязан" : "метрик нет");
         }
 
+        /// <summary>Шапка карточки: имя устройства и связь его агента, затем метрики.</summary>
+        private void UpdateCardHeader()
+        {
+            if (_cardDevice == null) return;
+            SchedDeviceTitle.Text = _cardDevice.Name
+                + (IsMachineOnline(_cardDevice.MachineName) ? "  · на связи" : "  · не на связи");
+            UpdateCardMetrics();
+        }
+
         private void SetMetricText(System.Windows.Controls.TextBlock target, double? value)
         {
             if (value == null) { target.Text = "—"; target.Foreground = Brush("Muted"); return; }
@@ -330,6 +339,21 @@ namespace MARS
                 r.IsOnline = IsMachineOnline(r.Source.MachineName);
             UpdateObjHeader();
             if (_cardDevice != null) UpdateCardHeader();
+        }
+
+        /// <summary>После каждого живого обновления — отметки «на связи» на вкладках «Объекты» и «Устройства».</summary>
+        private void UpdatePizzaOnlineStatus()
+        {
+            ObjectsUpdateOnline();
+            DevicesUpdateOnline();
+        }
+
+        /// <summary>Отмеченные устройства: «выбрать все» в три состояния, массовые кнопки — при отмеченных.</summary>
+        private void UpdateObjSelection()
+        {
+            var picked = _objDevicesView.Count(r => r.IsChecked);
+            ObjSelectAllCheck.IsChecked = picked == 0 ? false : picked == _objDevicesView.Count ? true : null;
+            ObjKktModuleButton.IsEnabled = picked > 0;
         }
 
         // ---- Навигация --------------------------------------------------

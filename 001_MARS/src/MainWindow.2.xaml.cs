@@ -285,6 +285,11 @@ public partial class MainWindow
             });
     }
 
+    /// Плавное появление: прозрачность 0→1, как у панели карточки.
+    private static void FadeIn(UIElement element)
+        => element.BeginAnimation(OpacityProperty,
+            new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(220)));
+
     /// Вернуть вкладки из карточки. true — закрыть можно (или её не
     /// было); false — пользователь отказался закрывать. На закрытие окна
     /// ConfirmLeave опрашивается отдельно.

@@ -85,11 +85,11 @@ public partial class MainWindow
             return;
         }
 
-        vc(Brushes.Goldenrod, "Читаю модуль DORVILOR Scanner из папки выпусков…");
+        SetObjStatus(Brushes.Goldenrod, "Читаю модуль DORVILOR Scanner из папки выпусков…");
         var (manifest, problem) = await DefaultReleaseAsync("scanner");
         if (manifest == null)
         {
-            vc(Brushes.IndianRed, "Модуля DORVILOR Scanner в папке выпусков нет: " + (problem ?? ""));
+            SetObjStatus(Brushes.IndianRed, "Модуля DORVILOR Scanner в папке выпусков нет: " + (problem ?? ""));
             return;
         }
         var preview = string.Join("\n", targets.Take(8).Select(d => "• " + d.Name));
@@ -98,17 +98,17 @@ public partial class MainWindow
                 $"Поставить модуль DORVILOR Scanner {manifest.Version} на {targets.Count} устр.?\n\n{preview}\n\n" +
                 "Где модуль этой версии уже стоит — агент ответит «уже установлен».",
                 "MARS — модуль DORVILOR Scanner", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
-        { vc(Brushes.Gray, ""); return; }
+        { SetObjStatus(Brushes.Gray, ""); return; }
 
         try
         {
             var sent = await GetOrCreateSync().SendCommandsAsync(
                 targets.Select(d => d.MachineName), "scannermodule:" + manifest.FileUrl + ReleaseHash(manifest));
-            vc(sent.Count == 0 ? Brushes.IndianRed : Brushes.LightGreen,
+            SetObjStatus(sent.Count == 0 ? Brushes.IndianRed : Brushes.LightGreen,
                 sent.Count == 0 ? "Команду записать не удалось."
                                 : $"Модуль DORVILOR Scanner {manifest.Version}: команда отправлена на {sent.Count} машин. Итог — в «Журнале команд» каждой.");
         }
-        catch (Exception ex) { vc(Brushes.IndianRed, "Не отправилось: " + ex.Message); }
+        catch (Exception ex) { SetObjStatus(Brushes.IndianRed, "Не отправилось: " + ex.Message); }
     }
     // ===== Снос модуля с устройства: «Убрать KKM» / «Убрать DORVILOR Scanner» =====
     // Команды moduleremove:kkt и moduleremove:scanner.
@@ -218,11 +218,11 @@ public partial class MainWindow
         {
             var sent = await GetOrCreateSync()
                 .SendCommandsAsync(targets.Select(d => d.MachineName), $"moduleremove:{module}");
-            vd(sent.Count == 0 ? Brushes.IndianRed : Brushes.LightGreen,
+            SetObjStatus(sent.Count == 0 ? Brushes.IndianRed : Brushes.LightGreen,
                 sent.Count == 0 ? "Команду записать не удалось."
                                 : $"Удаление ({title}): команда отправлена на {sent.Count} машин. Итог — в «Журнале команд» каждой.");
         }
-        catch (Exception ex) { vd(Brushes.IndianRed, "Не отправилось: " + ex.Message); }
+        catch (Exception ex) { SetObjStatus(Brushes.IndianRed, "Не отправилось: " + ex.Message); }
     }
 
     private void SchedNightLite_Click(object sender, RoutedEventArgs e)

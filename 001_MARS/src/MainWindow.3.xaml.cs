@@ -78,20 +78,20 @@ namespace MARS
                 string div = Value(tp, "code"), note = Value(tp, "note");
                 return new KktDialog.KktAnswer(true,
                     found ? $"Код от туалета на кассе: «{div}» ({note})" : Capitalize(note.Length > 0 ? note : "кода от туалета в клише нет."),
-                    toilet: found ? div : null);
+                    ToiletCode: found ? div : null);
             }
             if (TryCut(text, "KKTLICENSES:", out string lic))
             {
                 var lp = ParsePairs(lic);
                 var licenses = ParseRepeated(lic, "lic").Select(l => l.Split('~')).Select(f => new KktDialog.LicenseInfo(Field(f, 0), Field(f, 1), Field(f, 2), Field(f, 3))).ToList();
                 var device = new[] { Value(lp, "model"), Value(lp, "serial").Length > 0 ? "№ " + Value(lp, "serial") : "", Value(lp, "fw").Length > 0 ? "прошивка " + Value(lp, "fw") : "", Value(lp, "driver").Length > 0 ? "драйвер " + Value(lp, "driver") : "" }.Where(x => x.Length > 0);
-                return new KktDialog.KktAnswer(true, $"Лицензий на кассе: {Value(lp, "count")}, из них записано: {Value(lp, "entered")}. " + string.Join(", ", device), licenses: licenses);
+                return new KktDialog.KktAnswer(true, $"Лицензий на кассе: {Value(lp, "count")}, из них записано: {Value(lp, "entered")}. " + string.Join(", ", device), Licenses: licenses);
             }
             if (TryCut(text, "KKTSCAN:", out string scan))
             {
                 _ = ParsePairs(scan);
                 var found = ParseRepeated(scan, "dev").Select(d => d.Split('~')).Select(f => new KktDialog.FoundKkm(Field(f, 0) + ":" + Field(f, 1), Field(f, 2), Field(f, 3))).ToList();
-                return new KktDialog.KktAnswer(true, found.Count > 0 ? $"В сети найдено ККМ: {found.Count}." : "ККМ в сети не найдено — касса подключена по USB, выключена или в другой подсети.", found: found);
+                return new KktDialog.KktAnswer(true, found.Count > 0 ? $"В сети найдено ККМ: {found.Count}." : "ККМ в сети не найдено — касса подключена по USB, выключена или в другой подсети.", Found: found);
             }
             if (TryCut(text, "KKTCHECKS:", out string checks))
             {
@@ -132,7 +132,7 @@ namespace MARS
                     : state == "warn" ? $"ККМ работает, предупреждений: {reasons.Count}."
                     : "ККМ работает, причин блокировки не найдено.";
                 var report = new KktDialog.BlockReport(state, Value(p, "readat"), reasons, diag);
-                return new KktDialog.KktAnswer(state == "ok" || state == "warn", summary, blockReport: report);
+                return new KktDialog.KktAnswer(state == "ok" || state == "warn", summary, Block: report);
             }
             if (TryCut(text, "KKTSETTINGS:", out string settings))
             {

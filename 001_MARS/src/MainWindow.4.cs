@@ -67,7 +67,7 @@ namespace MARS
             {
                 if (!await GetOrCreateSync().DeleteAgentAsync(r.MachineName))
                 { MarsMessage.Show("Не удалось удалить агента.", "MARS", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                await RefreshAsync(silent: true);
+                await RefreshAsync(full: true);
             }
             catch (Exception ex) { MarsMessage.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -89,7 +89,7 @@ namespace MARS
             {
                 if (!await GetOrCreateSync().DeleteMetricAsync(machine))
                 { MarsMessage.Show("Не удалось удалить метрику.", "MARS", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                await RefreshAsync(silent: true);
+                await RefreshAsync(full: true);
             }
             catch (Exception ex) { MarsMessage.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -104,7 +104,7 @@ namespace MARS
             {
                 if (!await GetOrCreateSync().ClearMetricsAsync())
                 { MarsMessage.Show("Не удалось очистить метрики.", "MARS", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                await RefreshAsync(silent: true);
+                await RefreshAsync(full: true);
             }
             catch (Exception ex) { MarsMessage.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -122,7 +122,7 @@ namespace MARS
             {
                 if (!await GetOrCreateSync().DeleteTicketAsync(r.Id))
                 { MarsMessage.Show("Не удалось удалить заявку.", "MARS", MessageBoxButton.OK, MessageBoxImage.Warning); return; }
-                await RefreshAsync(silent: true);
+                await RefreshAsync(full: true);
             }
             catch (Exception ex) { MarsMessage.Show(ex.Message, "Ошибка", MessageBoxButton.OK, MessageBoxImage.Error); }
         }
@@ -156,7 +156,7 @@ namespace MARS
         /// <summary>Применяет видимость блока фильтров и обновляет счётчик активных фильтров.</summary>
         private void ApplyFiltersCollapsed()
         {
-            ApplyFilterBodyVisibility(showSearch: true);
+            ApplyFilterBodyVisibility(animate: true);
             UpdateFilterBadge();
         }
 

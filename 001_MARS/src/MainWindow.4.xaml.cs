@@ -190,7 +190,7 @@ namespace MARS
                 t => SetSchedStatus(Brushes.Goldenrod, t), release?.Sha256);
 
             // 20 минут: установка и действие после неё укладываются с запасом.
-            var answer = await SendAndWaitAsync(machine, command, TimeSpan.FromMinutes(20), refreshStatus: true,
+            var answer = await SendAndWaitAsync(machine, command, TimeSpan.FromMinutes(20), waitForFinal: true,
                 isFinal: IsKktModuleFinal);
 
             if (answer is null)
@@ -214,12 +214,6 @@ namespace MARS
 
         private async void ObjKktModule_Click(object sender, RoutedEventArgs e)
         {
-            void SetObjStatus(Brush brush, string text) => QueueUi(() =>
-            {
-                BusyMsg.Foreground = brush;
-                BusyMsg.Text = text;
-            });
-
             var checkedRows = _objDevicesView.Where(r => r.IsChecked);
             var chosenDevices = checkedRows.Select(r => r.Source).ToList();
             if (chosenDevices.Count == 0) return;
@@ -357,10 +351,10 @@ namespace MARS
                 string? raw;
                 try
                 {
-                    raw = await SendAndWaitAsync(machine, command, timeout, refreshStatus: true,
+                    raw = await SendAndWaitAsync(machine, command, timeout, waitForFinal: true,
                         isFinal: IsKktFinal,
-                        onProgress: text => { _kktDialog?.ReportProgress(text); },
-                        cancel: cts.Token, offerTerminalRs: false);
+                        progress: text => { _kktDialog?.ReportProgress(text); },
+                        ct: cts.Token, wake: false);
                 }
                 finally { _kktWait = null; }
                 return raw is null || cts.IsCancellationRequested ? null : StripUtcStamp(raw);
@@ -420,10 +414,10 @@ namespace MARS
                 string? answer;
                 try
                 {
-                    answer = await SendAndWaitAsync(machine, payload, NetScanTimeout, refreshStatus: true,
+                    answer = await SendAndWaitAsync(machine, payload, NetScanTimeout, waitForFinal: true,
                         isFinal: r => StripUtcStamp(r).StartsWith("NETSCAN", StringComparison.OrdinalIgnoreCase),
-                        onProgress: text => { _netScanDialog?.ReportProgress(text); },
-                        cancel: cts.Token, offerTerminalRs: false);
+                        progress: text => { _netScanDialog?.ReportProgress(text); },
+                        ct: cts.Token, wake: false);
                 }
                 finally { _netScanWait = null; }
 

@@ -15,8 +15,13 @@ namespace MARS;
 
 public partial class MainWindow : Window
 {
+    // Устройство той машины: имя без крайних пробелов, регистр не важен.
+    private static bool MachineMatches(Device? d, string machine)
+        => d != null && string.Equals(d.MachineName?.Trim(), machine.Trim(), StringComparison.OrdinalIgnoreCase);
+
     private sealed partial class MachineMatch
     {
+        public string machine = "";
         internal bool Matches(MARS.Models.Device d) => d != null && string.Equals(d.MachineName?.Trim(), this.machine.Trim(), StringComparison.OrdinalIgnoreCase);
     }
 

@@ -36,6 +36,86 @@ namespace MARS
             }
         }
 
+        /// <summary>Клиенты, объекты, устройства и паспорта одним чтением. Ошибка уходит вызывающему.</summary>
+        private async Task PizzaReloadAsync()
+        {
+            var generation = ++_pizzaGeneration;
+            var snap = await GetOrCreateSync().LoadPizzaSnapshotAsync();
+            if (generation != _pizzaGeneration) return;   // пришёл ответ новее
+
+            var clients = snap.Clients;
+            var sites = snap.Sites;
+            var devices = snap.Devices;
+            if (_allowedClients != null)
+            {
+                clients = clients.Where(c => _allowedClients.Contains(c.Id)).ToList();
+                sites = sites.Where(s => _allowedClients.Contains(s.ClientId)).ToList();
+                var siteIds = sites.Select(s => s.Id).ToHashSet();
+                devices = devices.Where(d => siteIds.Contains(d.SiteId)).ToList();
+            }
+            _pizzaClients = clients;
+            _pizzaSites = sites;
+            _pizzaDevices = devices;
+            _pizzaSchedules = snap.Schedules;
+            _pizzaAgents = snap.Agents;
+            _pizzaPassports = snap.Passports;
+            _devicesBySite = devices.ToLookup(d => d.SiteId);
+
+            InvalidateSearchIndex();
+            BuildSiteFilter();
+            ApplyFilterToAllTabs();
+            RefreshCardAfterReload();
+            UpdateKpis();
+            PizzaFillLists();
+        }
+
+        /// <summary>Вкладка «Пиццерии»: данные читаются один раз, дальше списки берутся из них.</summary>
+        private async Task PizzaTabActivatedAsync()
+        {
+            if (!_pizzaInitialized) { _pizzaInitialized = true; await PizzaReloadAsync(); }
+            else PizzaFillLists();
+        }
+
+        /// <summary>Списки вкладки: клиенты → объекты выбранного клиента → устройства выбранного объекта.
+        /// Выбор держится по Id — после перезагрузки экземпляры новые.</summary>
+        private void PizzaFillLists()
+        {
+            _pizzaFilling = true;
+            try
+            {
+                PizzaClientsList.ItemsSource = _pizzaClients.OrderBy(c => c.Name, NaturalComparer.Instance).ToList();
+                _selectedClient = _pizzaClients.FirstOrDefault(c => c.Id == _selectedClient?.Id);
+                PizzaClientsList.SelectedItem = _selectedClient;
+
+                PizzaSitesList.ItemsSource = _selectedClient == null ? null
+                    : _pizzaSites.Where(s => s.ClientId == _selectedClient.Id).OrderBy(s => s.Name, NaturalComparer.Instance).ToList();
+                _selectedSite = _selectedClient == null ? null
+                    : _pizzaSites.FirstOrDefault(s => s.Id == _selectedSite?.Id && s.ClientId == _selectedClient.Id);
+                PizzaSitesList.SelectedItem = _selectedSite;
+
+                PizzaDevicesList.ItemsSource = _selectedSite == null ? null
+                    : SiteDevices(_selectedSite.Id).OrderBy(d => d.Type).ThenBy(d => d.Name, NaturalComparer.Instance).ToList();
+                _selectedDevice = _selectedSite == null ? null
+                    : SiteDevices(_selectedSite.Id).FirstOrDefault(d => d.Id == _selectedDevice?.Id);
+                PizzaDevicesList.SelectedItem = _selectedDevice;
+
+                DevMachineBox.Text = _selectedDevice?.MachineName ?? "";
+                DevRustDeskBox.Text = _selectedDevice?.RustDeskId ?? "";
+                DevNotesBox.Text = _selectedDevice?.Notes ?? "";
+            }
+            finally { _pizzaFilling = false; }
+        }
+
+        /// <summary>Выбор в любом из трёх списков вкладки «Пиццерии».</summary>
+        private void PizzaList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (_pizzaFilling) return;
+            if (sender == PizzaClientsList) _selectedClient = PizzaClientsList.SelectedItem as Client;
+            else if (sender == PizzaSitesList) _selectedSite = PizzaSitesList.SelectedItem as Site;
+            else if (sender == PizzaDevicesList) _selectedDevice = PizzaDevicesList.SelectedItem as Device;
+            PizzaFillLists();
+        }
+
         private async void PizzaDeleteDevice_Click(object sender, RoutedEventArgs e)
         {
             if (_selectedDevice == null) return;
@@ -262,7 +342,6 @@ namespace MARS
                 if (e.Key is Key.Down or Key.PageDown && list.Items.Count > 0) { list.SelectedIndex = 0; list.Focus(); e.Handled = true; }
             };
             list.MouseDoubleClick += (_, _) => OpenPick();
-            list.KeyDown += (_, e) => { if (e.Key == Key.Enter) OpenPick(); };
             win.PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) win.Close(); else if (e.Key == Key.Enter && list.SelectedItem is QuickHit) OpenPick(); };
 
             void OpenPick()

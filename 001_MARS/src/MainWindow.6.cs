@@ -56,12 +56,8 @@ public partial class MainWindow : Window
             foreach (var d in withAgent)
             {
                 var set = FindSet(sets, DeviceBrand(d), d.Type);
-                var list = set?.Items.Select(a => new AppCatalog.Entry
-                {
-                    Title = a.Title,
-                    Url = a.Url,
-                    Description = byUrl.TryGetValue(a.Url, out var catalogEntry) ? catalogEntry.Description : null
-                }).ToList() ?? new List<AppCatalog.Entry>();
+                var list = set?.Items.Select(a => byUrl.GetValueOrDefault(a.Url) ?? new AppCatalog.Entry(a.Title, a.Url, null))
+                    .ToList() ?? new List<AppCatalog.Entry>();
                 if (list.Count > 0) plan[d] = list;
             }
         }
@@ -117,10 +113,16 @@ public partial class MainWindow : Window
                             }
                             Dispatcher.Invoke(() => SetObjStatus(Brushes.Goldenrod,
                                 $"Установка ПО [{done} из {plan.Count}]: {d.Name} — {app.Title}…"));
-                            var result = await SendAndWaitAsync(d.MachineName!, "install:" + app.Url, TimeSpan.FromMinutes(25),
-                                progress: t => Dispatcher.Invoke(() => SetObjStatus(Brushes.Goldenrod,
-                                    $"Установка ПО [{done} из {plan.Count}]: {d.Name} — {app.Title}… {t}")));
-                            lines.Add((d.Name, app.Title, result == "installed", result));
+                            var suffix = await InstallerHash.SuffixAsync(app.Url);
+                            var result = await SendAndWaitAsync(d.MachineName!, $"installurl:{app.Url}|{CommandLabel(app.Title)}{suffix}",
+                                TimeSpan.FromMinutes(40), true, null,
+                                t => Dispatcher.Invoke(() => SetObjStatus(Brushes.Goldenrod,
+                                    $"Установка ПО [{done} из {plan.Count}]: {d.Name} — {app.Title}… {t}")), default, true);
+                            var failed = result == null
+                                || result.StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
+                                || result.Contains("Не удалось", StringComparison.OrdinalIgnoreCase)
+                                || result.Contains("отменена", StringComparison.OrdinalIgnoreCase);
+                            lines.Add((d.Name, app.Title, !failed, result ?? "агент не сообщил результат"));
                         }
                     }
                     finally { Interlocked.Increment(ref done); gate.Release(); }
@@ -137,6 +139,10 @@ public partial class MainWindow : Window
         }
         finally { gate.Dispose(); }
     }
+
+    private volatile bool _batchCancel;   // оператор остановил массовую установку: оставшиеся пропускаются
+
+    private bool BatchCancelRequested() => _batchCancel;
 
     /// <summary>Запросить у агента реальный список программ, отметить нужные — удалить через агента и проверить по свежему списку.</summary>
     private async Task OnTechRemoveApp()

@@ -60,6 +60,18 @@ public partial class MainWindow : Window
     /// Case-insensitive so a device's MachineName finds its agent whatever the letter case.
     /// </summary>
     private Dictionary<string, Models.Agent> _agentByMachine = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Агенты из последнего чтения; запись сразу пересобирает поиск агента по имени машины.</summary>
+    private List<Models.Agent> _pizzaAgents
+    {
+        get => _pizzaAgentsList;
+        set
+        {
+            _pizzaAgentsList = value;
+            _agentByMachine = value.Where(a => !string.IsNullOrWhiteSpace(a.MachineName))
+                .GroupBy(a => a.MachineName!.Trim(), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
+        }
+    }
     /// <summary>
     /// Starts as an empty lookup rather than null, so indexing any site id before the first load
     /// yields an empty sequence.
@@ -105,7 +117,7 @@ public partial class MainWindow : Window
         InitQuickSearch();
         Loaded += MainWindow_Loaded;
         // The null-conditional covers a window closed before any sync object was created.
-        Closing += (_, _) => _sheetsSync?.Dispose();
+        Closed += (_, _) => _sheetsSync?.Dispose();
         _autoRefresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
         // SafeRefreshAsync discards errors, so a failing tick cannot escape through this async
         // event handler.
@@ -253,7 +265,7 @@ public partial class MainWindow : Window
                 return;
             SetSchedStatus(Brushes.Goldenrod, $"Запускаю проверку {volume} на «{machine}»…");
             // A disk check can run long, so this wait is 40 minutes instead of the usual 3.
-            var resp = await SendAndWaitAsync(machine, $"diskcheck:{volume}", TimeSpan.FromMinutes(40), quiet: true);
+            var resp = await SendAndWaitAsync(machine, $"diskcheck:{volume}", TimeSpan.FromMinutes(40), waitForFinal: true);
             if (resp == null)
             {
                 SetSchedStatus(Brushes.IndianRed, $"Агент не сообщил итог проверки {volume}.");
@@ -303,11 +315,11 @@ public partial class MainWindow : Window
             // e.g. enabling id "x" sends "tweak:x:on" and a 15-minute display timeout sends
             // "timeout:display:15"; refresh reads the whole state again.
             var win = new Dialogs.TweaksDialog(dev.Name, snap,
-                setFeature: (id, enable) => SendAndWaitAsync(machine, $"tweak:{id}:{(enable ? "on" : "off")}", TimeSpan.FromMinutes(3)),
-                setShutdown: (id, minutes) => SendAndWaitAsync(machine, $"timeout:{id}:{minutes}", TimeSpan.FromMinutes(3)),
+                apply: (id, enable) => SendAndWaitAsync(machine, $"tweak:{id}:{(enable ? "on" : "off")}", TimeSpan.FromMinutes(3)),
+                applyTimeout: (id, minutes) => SendAndWaitAsync(machine, $"timeout:{id}:{minutes}", TimeSpan.FromMinutes(3)),
                 sleepNow: () => SendAndWaitAsync(machine, "sleep:now", TimeSpan.FromMinutes(3)),
-                setScreenKeyboard: show => SendAndWaitAsync(machine, show ? "keyboard:on" : "keyboard:off", TimeSpan.FromMinutes(3)),
-                refresh: () => ReadTweaksAsync(machine))
+                keyboard: show => SendAndWaitAsync(machine, show ? "keyboard:on" : "keyboard:off", TimeSpan.FromMinutes(3)),
+                reload: () => ReadTweaksAsync(machine))
             { Owner = this };
             // ShowDialog blocks until the dialog closes, so `_systemBusy` stays set for as long as
             // the dialog is open.
@@ -507,6 +519,12 @@ public partial class MainWindow : Window
             "устройство включат и агент выйдет на связь.\n\nВсё равно поставить команду в очередь?",
             "MARS — устройство не на связи", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes;
     }
+
+    // На связи — агент машины отметился за последнюю минуту (то же правило, что у строки агента).
+    private bool IsMachineOnline(string? machine)
+        => !string.IsNullOrWhiteSpace(machine)
+           && _agentByMachine.TryGetValue(machine.Trim(), out var agent)
+           && agent.LastHeartbeatAt is { } last && last >= DateTime.UtcNow.AddSeconds(-60);
 
     // Показываем время последнего выхода агента на связь в человеческом виде:
     // «3 ч назад» отвечает на вопрос, дойдёт ли команда, лучше любого индикатора.

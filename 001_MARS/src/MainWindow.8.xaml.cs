@@ -23,7 +23,10 @@ namespace MARS
             {
                 agents  = agents.Where(a => a.MachineName != null && machines.Contains(a.MachineName)).ToList();
                 metrics = metrics.Where(m => m.Agent?.MachineName != null && machines.Contains(m.Agent.MachineName)).ToList();
-                tickets = tickets.Where(t => t.SiteName != null && machines.Contains(t.SiteName)).ToList();
+                // заявка заведена на RustDesk ID, имя машины или имя устройства
+                var ticketKeys = FilterDevices().SelectMany(d => new[] { d.RustDeskId, d.MachineName, d.Name })
+                    .Where(k => !string.IsNullOrWhiteSpace(k)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                tickets = tickets.Where(t => t.SiteName != null && ticketKeys.Contains(t.SiteName)).ToList();
             }
 
             var agentList = agents.OrderByDescending(a => a.LastHeartbeatAt).ToList();
@@ -228,6 +231,7 @@ namespace MARS
             _selectedBrand = _lockedBrand;
             FilterBrandLabel.Visibility = Visibility.Collapsed;
             FilterBrandCombo.Visibility = Visibility.Collapsed;
+            SegBrandAll.Visibility = SegBrandNorlalor.Visibility = SegBrandDrinkit.Visibility = Visibility.Collapsed;
             Title += " — " + Constants.Brands.Label(_lockedBrand);
         }
 

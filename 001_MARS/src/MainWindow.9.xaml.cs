@@ -31,7 +31,7 @@ public partial class MainWindow : Window
         @"^Lanmerex_KktModule_Setup_[\d.]+\.exe$", RegexOptions.IgnoreCase);
 
     // Действие после установки модуля: ("" — ничего, "status" — опрос, прочее — команда).
-    private static readonly (string Action, string Label)[] KktFollowUps =
+    private static readonly (string Then, string Title)[] KktFollowUps =
     {
         ("", "Ничего — только поставить модуль"),
         ("status", "Проверить связь с ККМ (состояние)"),
@@ -83,12 +83,6 @@ public partial class MainWindow : Window
         }
 
         return "";
-    }
-
-    private void SetObjStatus(Brush color, string text)
-    {
-        ObjStatusText.Foreground = color;
-        ObjStatusText.Text = text;
     }
 
     private void ShowObjStatus(Brush color, string text)

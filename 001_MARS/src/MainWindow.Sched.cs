@@ -45,7 +45,7 @@ namespace MARS
                 return;
             }
 
-            var dlg = new SelectAppDialog(dev.Name, kkt[0], kkt, forceOverwrite: false) { Owner = this };
+            var dlg = new SelectAppDialog(dev.Name, kkt[0], kkt, allowMultiple: false) { Owner = this };
             if (dlg.ShowDialog() != true || dlg.Selected == null) return;
             var app = dlg.Selected;
 
@@ -148,7 +148,7 @@ namespace MARS
                 }
                 // По умолчанию — самая свежая версия; остальное — в списке (ручной откат).
                 var newest = installers.MaxBy(s => VersionInName(s.Title)) ?? installers[0];
-                var dlg = new SelectAppDialog(dev.Name, newest, installers, forceOverwrite: false) { Owner = this };
+                var dlg = new SelectAppDialog(dev.Name, newest, installers, allowMultiple: false) { Owner = this };
                 if (dlg.ShowDialog() != true || dlg.Selected == null) return;
                 app = dlg.Selected;
             }
@@ -223,7 +223,7 @@ namespace MARS
         }
 
         private async void SchedUninstallApp_Click(object sender, RoutedEventArgs e)
-            => await RunBusyAsync("Удаление ПО", SchedUninstallAppAsync);
+            => await RunBusyAsync("Удаление ПО", OnTechRemoveApp);
 
         // Статус действия со вкладки «Агенты».
         private void SetSchedStatus(Brush color, string text)
@@ -247,7 +247,7 @@ namespace MARS
             var startedUtc = DateTime.UtcNow;
             while (DateTime.UtcNow < deadline)
             {
-                try { await Task.Delay(30_000, ct); }
+                try { await Task.Delay(PollInterval(startedUtc), ct); }
                 catch (OperationCanceledException) { return null; }
 
                 // Номер строки неизвестен — ищем её по команде.

@@ -69,10 +69,10 @@ public partial class MainWindow
             FileName = $"checks_{SafeFileNamePart(deviceName)}_{tag}_{DateTime.Now:yyyy-MM-dd_HH-mm}.json"
         };
         if (dlg.ShowDialog(_kktDialog ?? (Window)this) != true)
-            return new KktDialog.KktAnswer(true, ans.Message + " Файл не сохранён.", checks: checks);
+            return new KktDialog.KktAnswer(true, ans.Message + " Файл не сохранён.", Checks: checks);
         try { await File.WriteAllTextAsync(dlg.FileName, json); }
-        catch (Exception ex) { return new KktDialog.KktAnswer(false, "Не удалось сохранить файл: " + ex.Message, checks: checks); }
-        return new KktDialog.KktAnswer(true, ans.Message + " Файл: " + dlg.FileName, checks: checks);
+        catch (Exception ex) { return new KktDialog.KktAnswer(false, "Не удалось сохранить файл: " + ex.Message, Checks: checks); }
+        return new KktDialog.KktAnswer(true, ans.Message + " Файл: " + dlg.FileName, Checks: checks);
     }
     /// <summary>
     /// Разбор файла выгрузки чеков ({"checks":[...]}) в краткий список «номер · дата/время · тип · сумма» —
@@ -142,7 +142,7 @@ public partial class MainWindow
         _kktHealthTimer.Tick += async (_, _) => await KktHealthLoadAsync();
         Loaded += async (_, _) => { await KktHealthLoadAsync(); _kktHealthTimer.Start(); };
         // закрываем MARS — и таймер больше не дёргает Google Sheets
-        Closing += (_, _) => _kktHealthTimer.Stop();
+        Closed += (_, _) => _kktHealthTimer.Stop();
     }
     private async Task KktHealthLoadAsync()
     {

@@ -99,7 +99,7 @@ public partial class MainWindow
         {
             CachedPassport = _pizzaPassports.GetValueOrDefault(site.Id),
             TemplateForEmpty = () => SiteTemplates.Create(brand,
-                new SiteTemplates.ObjectInfo(site.Name, client?.Name ?? "", client?.Inn, site.Address))
+                new SiteTemplates.ObjectInfo(site.Name, client?.Name ?? "", client?.Inn, site.Address, null, null, null))
         };
         ShowClientInfoInside(info, client?.Name ?? "—", site.Name);
         if (openPassport) info.ShowPassportTab();
@@ -119,7 +119,7 @@ public partial class MainWindow
 
         _norlalor.Updated += list => Dispatcher.Invoke(() => NorlalorApply(list));
         _norlalor.IncidentAppeared += inc => Dispatcher.Invoke(() => NorlalorAlert(inc));
-        Closing += (_, _) => _norlalor.Dispose();
+        Closed += (_, _) => _norlalor.Dispose();
         _norlalorReady = true;
         _norlalor.Start(NorlalorPollPeriod);
     }
@@ -235,8 +235,8 @@ public partial class MainWindow
     {
         DependencyPropertyDescriptor
             .FromProperty(TextBlock.TextProperty, typeof(TextBlock))
-            .AddValueChanged(SchedStatusText, (_, _) => UpdateSchedGuide());
-        UpdateSchedGuide();
+            .AddValueChanged(SchedStatusText, (_, _) => UpdateSchedStatusBanner());
+        UpdateSchedStatusBanner();
     }
 
     private void SchedCommandJournal_Click(object sender, RoutedEventArgs e)
