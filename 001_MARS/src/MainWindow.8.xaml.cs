@@ -138,12 +138,12 @@ namespace MARS
             sites = sites.Where(s => _selectedBrand == "all" || BrandOf(s, clientById.GetValueOrDefault(s.ClientId)) == _selectedBrand)
                          .Where(s => MatchesSearch(s.Name, _siteSearch));
 
-            var items = new List<FilterItem>
-            {
+            List<FilterItem> items =
+            [
                 new() { Id = null, Name = "Все объекты" },
                 ..sites.OrderBy(s => s.Name, NaturalComparer.Instance)
                        .Select(s => new FilterItem { Id = s.Id, Name = s.Name })
-            };
+            ];
             FilterSiteCombo.ItemsSource = items;
 
             var site = items.FirstOrDefault(i => i.Id == keepSite) ?? items[0];
