@@ -231,7 +231,6 @@ namespace MARS
             _selectedBrand = _lockedBrand;
             FilterBrandLabel.Visibility = Visibility.Collapsed;
             FilterBrandCombo.Visibility = Visibility.Collapsed;
-            SegBrandAll.Visibility = SegBrandNorlalor.Visibility = SegBrandDrinkit.Visibility = Visibility.Collapsed;
             Title += " — " + Constants.Brands.Label(_lockedBrand);
         }
 
