@@ -23,7 +23,10 @@ namespace MARS
             {
                 agents  = agents.Where(a => a.MachineName != null && machines.Contains(a.MachineName)).ToList();
                 metrics = metrics.Where(m => m.Agent?.MachineName != null && machines.Contains(m.Agent.MachineName)).ToList();
-                tickets = tickets.Where(t => t.SiteName != null && machines.Contains(t.SiteName)).ToList();
+                // заявка заведена на RustDesk ID, имя машины или имя устройства
+                var ticketKeys = FilterDevices().SelectMany(d => new[] { d.RustDeskId, d.MachineName, d.Name })
+                    .Where(k => !string.IsNullOrWhiteSpace(k)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                tickets = tickets.Where(t => t.SiteName != null && ticketKeys.Contains(t.SiteName)).ToList();
             }
 
             var agentList = agents.OrderByDescending(a => a.LastHeartbeatAt).ToList();
@@ -135,12 +138,12 @@ namespace MARS
             sites = sites.Where(s => _selectedBrand == "all" || BrandOf(s, clientById.GetValueOrDefault(s.ClientId)) == _selectedBrand)
                          .Where(s => MatchesSearch(s.Name, _siteSearch));
 
-            var items = new List<FilterItem>
-            {
+            List<FilterItem> items =
+            [
                 new() { Id = null, Name = "Все объекты" },
                 ..sites.OrderBy(s => s.Name, NaturalComparer.Instance)
                        .Select(s => new FilterItem { Id = s.Id, Name = s.Name })
-            };
+            ];
             FilterSiteCombo.ItemsSource = items;
 
             var site = items.FirstOrDefault(i => i.Id == keepSite) ?? items[0];
