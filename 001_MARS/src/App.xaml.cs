@@ -70,8 +70,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
-        // история нажатий запущена только после входа
-        if (MainWindow is MARS.MainWindow) ClickHistory.Stop();
+        ClickHistory.Stop();
         base.OnExit(e);
     }
 }
