@@ -116,11 +116,7 @@ public partial class MainWindow : Window
                                 TimeSpan.FromMinutes(40), true, null,
                                 t => Dispatcher.Invoke(() => SetObjStatus(Brushes.Goldenrod,
                                     $"Установка ПО [{done} из {plan.Count}]: {d.Name} — {app.Title}… {t}")), default, true);
-                            var failed = result == null
-                                || result.StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
-                                || result.Contains("Не удалось", StringComparison.OrdinalIgnoreCase)
-                                || result.Contains("отменена", StringComparison.OrdinalIgnoreCase);
-                            lines.Add((d.Name, app.Title, !failed, result ?? "агент не сообщил результат"));
+                            lines.Add((d.Name, app.Title, result != null && !InstallFailed(result), result ?? "агент не сообщил результат"));
                         }
                     }
                     finally { Interlocked.Increment(ref done); gate.Release(); }

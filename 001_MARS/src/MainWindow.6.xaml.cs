@@ -405,15 +405,16 @@ public partial class MainWindow
             if (resp == null)
                 report.Add((app.Title, false, "агент не сообщил результат — проверьте машину по RustDesk, возможно, установщик ждёт действий на экране"));
             else
-            {
-                var failed = resp.StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
-                    || resp.Contains("Не удалось", StringComparison.OrdinalIgnoreCase)
-                    || resp.Contains("отменена", StringComparison.OrdinalIgnoreCase);
-                report.Add((app.Title, !failed, resp));
-            }
+                report.Add((app.Title, !InstallFailed(resp), resp));
         }
         ShowBatchReport(device.Name, "установка", "установка завершена", report);
     }
+
+    /// <summary>Ответ агента на installurl: говорит о неудаче.</summary>
+    private static bool InstallFailed(string resp) =>
+        resp.StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
+        || resp.Contains("Не удалось", StringComparison.OrdinalIgnoreCase)
+        || resp.Contains("отменена", StringComparison.OrdinalIgnoreCase);
 
     private void ShowBatchReport(string deviceName, string what, string doneTitle,
         List<(string App, bool Ok, string Msg)> report)
