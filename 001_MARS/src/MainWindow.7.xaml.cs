@@ -524,7 +524,7 @@ public partial class MainWindow : Window
     private bool IsMachineOnline(string? machine)
         => !string.IsNullOrWhiteSpace(machine)
            && _agentByMachine.TryGetValue(machine.Trim(), out var agent)
-           && agent.LastHeartbeatAt is { } last && last >= DateTime.UtcNow.AddSeconds(-60);
+           && UI.AgentRow.IsRecent(agent);
 
     // Показываем время последнего выхода агента на связь в человеческом виде:
     // «3 ч назад» отвечает на вопрос, дойдёт ли команда, лучше любого индикатора.

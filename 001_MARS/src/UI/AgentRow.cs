@@ -105,8 +105,11 @@ namespace MARS.UI
             Version = string.IsNullOrWhiteSpace(source.Version) ? "—" : source.Version;
             HasAdminRights = source.HasAdminRights;
             LastHeartbeatAt = source.LastHeartbeatAt;
-            IsOnline = source.LastHeartbeatAt is { } last
-                       && last >= DateTime.UtcNow.AddSeconds(-60);
+            IsOnline = IsRecent(source);
         }
+
+        /// <summary>На связи — агент отметился за последнюю минуту.</summary>
+        internal static bool IsRecent(Agent source) => source.LastHeartbeatAt is { } last
+                       && last >= DateTime.UtcNow.AddSeconds(-60);
     }
 }
