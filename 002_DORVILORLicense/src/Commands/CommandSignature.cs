@@ -110,9 +110,9 @@ public static class CommandSignature
             return new CommandVerdict(CommandSignatureState.Malformed, "время отправки команды не распознано", permit.Name,
                 permit.KeyId, permit.NotAfterUtc);
 
-        // The first 16 bytes of the signature's hash give 32 uppercase hex characters. Different
-        // signature bytes give a different id.
-        string signatureId = Convert.ToHexString(SHA256.HashData(signature), 0, 16);
+        // The first 16 bytes of the hash of r (the signature's first half) give 32 uppercase hex
+        // characters. s is left out: (r, n − s) verifies as well, and must not count as a new command.
+        string signatureId = Convert.ToHexString(SHA256.HashData(signature.AsSpan(0, signature.Length / 2)), 0, 16);
 
         // The permit window is checked against the signed send time, not the current time;
         // CommandPolicy judges age against now.

@@ -1,3 +1,5 @@
+using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography;
 using DORVILOR.License.Commands;
 
@@ -41,6 +43,21 @@ public class CommandTests
 
         Assert.Equal(expected, verdict.State);
         Assert.Equal("Иван", verdict.OperatorName);
+    }
+
+    [Fact]
+    public void TheOtherFormOfTheSameSignatureKeepsItsId()
+    {
+        var envelope = CommandSignature.Sign(Operator, Permit(30), "0267", Time, "restart");
+        var sig = OperatorPermit.UnB64(envelope[(envelope.LastIndexOf('.') + 1)..]);
+        var n = BigInteger.Parse("0FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551", NumberStyles.HexNumber);
+        var s = (n - new BigInteger(sig.AsSpan(32), isUnsigned: true, isBigEndian: true)).ToByteArray(isUnsigned: true, isBigEndian: true);
+        var other = sig[..32].Concat(new byte[32 - s.Length]).Concat(s).ToArray();
+
+        var first = CommandSignature.Verify(envelope, "0267", Time, "restart", Owner);
+        var again = CommandSignature.Verify(envelope[..(envelope.LastIndexOf('.') + 1)] + OperatorPermit.B64(other), "0267", Time, "restart", Owner);
+
+        Assert.Equal((CommandSignatureState.Valid, first.SignatureId), (again.State, again.SignatureId));
     }
 
     [Fact]
