@@ -120,10 +120,10 @@ namespace MARS
                 || resp.TrimStart().StartsWith("Занято", StringComparison.OrdinalIgnoreCase);
 
         private static bool IsKktModuleFailure(string resp) =>
-            resp.StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
+            resp.TrimStart().StartsWith("Ошибка", StringComparison.OrdinalIgnoreCase)
                 || resp.Contains("KKTERR:", StringComparison.OrdinalIgnoreCase)
                 || resp.Contains("не выполнено", StringComparison.OrdinalIgnoreCase)
-                || resp.StartsWith("Занято", StringComparison.OrdinalIgnoreCase)
+                || resp.TrimStart().StartsWith("Занято", StringComparison.OrdinalIgnoreCase)
                 || resp.TrimStart().StartsWith("Принято", StringComparison.OrdinalIgnoreCase);
 
         private static string DescribeKktModuleResult(string resp) =>
@@ -308,7 +308,7 @@ namespace MARS
                     string status;
                     if (results.TryGetValue(name, out var text))
                         status = DescribeKktModuleResult(text);
-                    else if (rows.ContainsKey(name))
+                    else if (rows.GetValueOrDefault(name) > 0)
                         status = "нет ответа за 20 мин (машина не на связи или ставит долго)";
                     else
                         status = "команда не записалась";

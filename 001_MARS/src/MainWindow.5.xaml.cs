@@ -223,7 +223,12 @@ namespace MARS
         private async void PizzaPickAgent_Click(object sender, RoutedEventArgs e)
         {
             if (_selectedDevice == null) return;
-            try { _pizzaAgents = await GetOrCreateSync().LoadAgentsAsync(); } catch { }
+            try { _pizzaAgents = await GetOrCreateSync().LoadAgentsAsync(); }
+            catch (Exception ex)
+            {
+                MarsMessage.Show("Не удалось прочитать список агентов: " + ex.Message, "MARS", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
 
             var items = BuildAgentPickerItems();
             if (items.Count == 0)

@@ -229,7 +229,7 @@ public partial class MainWindow : Window
                 {
                     SetSchedStatus(Brushes.Goldenrod, "Убираю запись «" + n + "» из списка программ…");
                     var rr = await SendAndWaitAsync(machine, "removeentry:" + n, TimeSpan.FromMinutes(3), progress: null);
-                    cleanup.Add((n, rr != null, rr ?? "агент не ответил на команду очистки записи"));
+                    cleanup.Add((n, rr != null && !InstallFailed(rr), rr ?? "агент не ответил на команду очистки записи"));
                 }
                 ShowBatchReport(d.Name, "очистка списка", "очистка списка завершена", cleanup);
             }

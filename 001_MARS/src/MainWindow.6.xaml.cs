@@ -103,7 +103,12 @@ public partial class MainWindow
         {
             var sync = GetOrCreateSync();
             var schedules = _schedEditing.Select(r => r.Source).ToList();
-            await sync.SaveDeviceSchedulesAsync(_schedDevice.Id, schedules);   // сначала сохраняем в Sheets
+            if (!await sync.SaveDeviceSchedulesAsync(_schedDevice.Id, schedules))   // сначала сохраняем в Sheets
+            {
+                SchedStatusText.Foreground = System.Windows.Media.Brushes.IndianRed;
+                SchedStatusText.Text = "Не удалось сохранить — агенту расписание не отправлено.";
+                return;
+            }
             // затем отправляем расписание агенту через MARS_Commands
             var ok = await sync.ApplyScheduleAsync(machine, schedules);
             SchedStatusText.Foreground = ok ? System.Windows.Media.Brushes.LightGreen : System.Windows.Media.Brushes.IndianRed;

@@ -355,8 +355,8 @@ public partial class MainWindow : Window
             // signature, otherwise Goldenrod.
             bool verified = resp.Contains("Подпись верна", StringComparison.OrdinalIgnoreCase);
             SetSchedStatus(verified ? Brushes.SeaGreen : Brushes.Goldenrod,
-                oldAgent ? resp
-                         : $"На машине старая версия DORVILOR ID — подпись она не проверяет. Ответ: {resp}");
+                oldAgent ? $"На машине старая версия DORVILOR ID — подпись она не проверяет. Ответ: {resp}"
+                         : resp);
         }
         finally { _systemBusy = false; }
     }

@@ -213,7 +213,7 @@ namespace MARS
                 SetObjStatus(Brushes.Goldenrod, "Читаю установщики DORVILOR ID из хранилища…");
                 List<ShareCatalog.ShareFile> share;
                 try { share = await ShareCatalog.LoadAsync(); }
-                catch { share = new List<ShareCatalog.ShareFile>(); }
+                catch (Exception ex) { SetObjStatus(Brushes.IndianRed, "Хранилище недоступно: " + ex.Message); return; }
                 var candidates = share
                     .Where(f => Regex.IsMatch(f.Name, @"Fwinda_Setup|DORVILOR[ _-]?ID", RegexOptions.IgnoreCase))
                     .Select(f => new AppCatalog.Entry(f.Title, f.Url, f.DisplayTitle))

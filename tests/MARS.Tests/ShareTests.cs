@@ -40,6 +40,10 @@ public sealed class ShareTests
             files.Select(f => (f.Folder, f.Name, f.Size)));
         using var http = new HttpClient();
         Assert.Equal(5, (await http.GetByteArrayAsync(files[1].Url)).Length);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ShareCatalog.LoadAsync(new CancellationToken(true)));
+        Environment.SetEnvironmentVariable("MARS_FILES_HOST", "http://127.0.0.1:1");
+        await Assert.ThrowsAsync<HttpRequestException>(() => ShareCatalog.LoadAsync());
     }
 
     [Fact]

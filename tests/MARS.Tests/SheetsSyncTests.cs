@@ -104,6 +104,10 @@ public sealed class SheetsSyncTests(StubServer stub) : IDisposable
 
         var set = Assert.Single(await _sync.LoadAppSetsAsync(), s => s.Brand == brand);
         Assert.Equal("Firefox", Assert.Single(set.Items).Title);
+
+        await Seed("MARS_AppSets", [brand + ":manager", brand, "manager", "", "[{\"Title\":", ""]);
+        Assert.False(await _sync.SaveAppSetAsync(new(brand, "kiosk", [])));
+        Assert.Contains(await _db.ReadRangeAsync("MARS_AppSets!A2:F"), r => r[4]?.ToString() == "[{\"Title\":");
     }
 
     [Fact]

@@ -40,7 +40,9 @@ public partial class AddDeviceDialog : Window
 
     private void UpdateDefaultName()
     {
-        if (TypeCombo.SelectedItem is TypeItem t && string.IsNullOrEmpty(NameBox.Text))
+        // Название по умолчанию (пустое или подпись типа) меняется вместе с типом; своё — остаётся.
+        if (TypeCombo.SelectedItem is TypeItem t && (string.IsNullOrEmpty(NameBox.Text)
+                || Constants.DeviceTypes.All.Select(Constants.DeviceTypes.Label).Contains(NameBox.Text)))
             NameBox.Text = Constants.DeviceTypes.Label(t.Value);
     }
 
@@ -60,6 +62,12 @@ public partial class AddDeviceDialog : Window
             }
             MachineBox.Text = a.MachineName;
             RustDeskBox.Text = a.RustDeskId;
+        }
+        else
+        {
+            // «Вручную» снимает привязку к агенту, выбранному до этого.
+            MachineBox.Text = "";
+            RustDeskBox.Text = "";
         }
     }
 

@@ -396,7 +396,9 @@ public partial class ClientInfoDialog : Window
         }
 
         // Загруженный паспорт — исходная точка: Ctrl+Z не должен «очищать» раздел на экране.
-        foreach (var excel in _excel.Values) excel.ClearHistory();
+        // Вставка из Excel — правка, и история до неё остаётся.
+        if (!onlyPresent)
+            foreach (var excel in _excel.Values) excel.ClearHistory();
         RefreshNav();
     }
 
@@ -592,13 +594,15 @@ public partial class ClientInfoDialog : Window
         try
         {
             var passport = CollectPassport();
+            // Правки, сделанные во время сохранения, снова поднимут флаг.
+            _dirty = false;
             if (await _sync.SaveSitePassportAsync(_siteId, passport))
             {
-                _dirty = false;
                 StatusText.Text = "Паспорт сохранён · " + DateTime.Now.ToString("HH:mm");
             }
             else
             {
+                _dirty = true;
                 StatusText.Text = "Не сохранилось в MARS: " + (_sync.LastError ?? "ошибка Baserow");
             }
         }

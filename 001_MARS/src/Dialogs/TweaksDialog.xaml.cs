@@ -367,6 +367,7 @@ namespace MARS.Dialogs
             BusyBar.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
             RefreshButton.IsEnabled = !busy;
             SleepNowButton.IsEnabled = !busy;
+            DisplayTimeoutBox.IsEnabled = SleepTimeoutBox.IsEnabled = !busy;
             ShowKeyboardButton.IsEnabled = !busy && _keyboardAvailable;
             HideKeyboardButton.IsEnabled = !busy && _keyboardAvailable;
             if (status != null) SetStatus(status);

@@ -183,30 +183,39 @@ public static class ClickHistory
             using var db = new BaserowSheets(BaserowSheets.Config.Load(
                 typeof(ClickHistory).Assembly.GetManifestResourceStream("MARS.Resources.baserow.json"),
                 Path.Combine(Folder, "baserow.json")));
-            foreach (var day in lines.GroupBy(l => l[..10]))
+            int sent = 0; // строк, уже записанных в таблицу
+            try
             {
-                var chunk = new List<string>();
-                int size = 0;
-                foreach (var line in day)
+                foreach (var day in lines.GroupBy(l => l[..10]))
                 {
-                    var body = line[11..];
-                    if (size + body.Length + 1 > MaxChars && chunk.Count > 0)
+                    var chunk = new List<string>();
+                    int size = 0;
+                    foreach (var line in day)
                     {
-                        await SendChunkAsync(db, day.Key, chunk);
-                        chunk.Clear();
-                        size = 0;
+                        var body = line[11..];
+                        if (size + body.Length + 1 > MaxChars && chunk.Count > 0)
+                        {
+                            await SendChunkAsync(db, day.Key, chunk);
+                            sent += chunk.Count;
+                            chunk.Clear();
+                            size = 0;
+                        }
+                        chunk.Add(body);
+                        size += body.Length + 1;
                     }
-                    chunk.Add(body);
-                    size += body.Length + 1;
+                    if (chunk.Count > 0) { await SendChunkAsync(db, day.Key, chunk); sent += chunk.Count; }
                 }
-                if (chunk.Count > 0) await SendChunkAsync(db, day.Key, chunk);
             }
-
-            // Забрать отправленное: за время отправки в файле могло появиться новое.
-            lock (FileLock)
+            finally
             {
-                var all = File.ReadAllLines(BufferFile, Encoding.UTF8);
-                File.WriteAllLines(BufferFile, all.Skip(raw.Length), Encoding.UTF8);
+                // Забрать отправленное, и при сбое посреди отправки тоже — иначе куски уйдут дважды;
+                // за время отправки в файле могло появиться новое.
+                lock (FileLock)
+                {
+                    var all = File.ReadAllLines(BufferFile, Encoding.UTF8);
+                    File.WriteAllLines(BufferFile, lines.GroupBy(l => l[..10]).SelectMany(d => d).Skip(sent)
+                        .Concat(all.Skip(raw.Length)), Encoding.UTF8);
+                }
             }
         }
         catch (Exception ex)

@@ -439,7 +439,8 @@ public sealed class MarsSheetsSync : IDisposable
             if (brand.Length == 0 || type.Length == 0) continue;
             List<AppSetItem> items;
             try { items = System.Text.Json.JsonSerializer.Deserialize<List<AppSetItem>>(Get(r, 4)) ?? new(); }
-            catch { items = new(); }
+            // Пустая ячейка — пустой набор; испорченный JSON — ошибка, иначе сохранение затрёт его пустым.
+            catch (System.Text.Json.JsonException) when (Get(r, 4).Trim().Length == 0) { items = new(); }
             result.Add(new AppSet(brand, type, items.Where(i => !string.IsNullOrWhiteSpace(i.Url)).ToList()));
         }
         return result;

@@ -95,9 +95,9 @@ public static class ShareCatalog
                 items.Add((href, name, size, isFolder));
             }
         }
-        catch
+        catch when (!ct.IsCancellationRequested && path != ShareRoot)
         {
-            // папка каталога недоступна — пропускаем
+            // вложенная папка недоступна — пропускаем; отмена и недоступный корень доходят до вызывающего
         }
 
         return items;

@@ -645,18 +645,21 @@ public sealed class ExcelGrid
         var column = ColumnOf(col);
         if (column is null || row < 0 || _grid.Columns[col].IsReadOnly) return false;
 
+        DataRow? created = null;
         if (row >= RowCount)
         {
             if (!grow || !_grid.CanUserAddRows || value.Length == 0) return false;
-            while (row >= RowCount)
+            // Сколько строк недостаёт, считается заранее: пустая новая строка может и не попасть
+            // в представление (фильтр) или встать в нём не в конец (сортировка).
+            for (var missing = row - RowCount + 1; missing > 0; missing--)
             {
-                var created = _table.NewRow();
+                created = _table.NewRow();
                 foreach (DataColumn c in _table.Columns) created[c] = "";
                 _table.Rows.Add(created);
             }
         }
 
-        var target = _table.DefaultView[row].Row;
+        var target = created ?? _table.DefaultView[row].Row;
 
         if ((target[column] as string ?? "") == value) return false;
         target[column] = value;
