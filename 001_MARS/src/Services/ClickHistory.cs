@@ -183,10 +183,11 @@ public static class ClickHistory
             using var db = new BaserowSheets(BaserowSheets.Config.Load(
                 typeof(ClickHistory).Assembly.GetManifestResourceStream("MARS.Resources.baserow.json"),
                 Path.Combine(Folder, "baserow.json")));
-            int sent = 0; // строк, уже записанных в таблицу
+            var days = lines.GroupBy(l => l[..10]).ToList();
+            int sent = 0; // строк, уже записанных в таблицу (в порядке days)
             try
             {
-                foreach (var day in lines.GroupBy(l => l[..10]))
+                foreach (var day in days)
                 {
                     var chunk = new List<string>();
                     int size = 0;
@@ -213,7 +214,7 @@ public static class ClickHistory
                 lock (FileLock)
                 {
                     var all = File.ReadAllLines(BufferFile, Encoding.UTF8);
-                    File.WriteAllLines(BufferFile, lines.GroupBy(l => l[..10]).SelectMany(d => d).Skip(sent)
+                    File.WriteAllLines(BufferFile, days.SelectMany(d => d).Skip(sent)
                         .Concat(all.Skip(raw.Length)), Encoding.UTF8);
                 }
             }
