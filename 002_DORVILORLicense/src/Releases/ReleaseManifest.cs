@@ -9,9 +9,6 @@ namespace DORVILOR.License.Releases;
 /// </summary>
 public sealed class ReleaseManifest
 {
-    private const string ReleasePublicKeyPem =
-        "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEnDRxtQOFjVYqk2V9BOEcOdBq9ZK2\r\nnMYXKQjSW3nYGIO+e7bfVSsMB9s5CrNnl3vB0SKy0PpoM6ApydzxOcvQDQ==\r\n-----END PUBLIC KEY-----";
-
     /// <summary>Строчная product-label, например "ktoid" или "kktmodule".</summary>
     [JsonPropertyName("product")] public string Product { get; set; } = "";
 
@@ -70,7 +67,7 @@ public sealed class ReleaseManifest
         manifest = null;
         // The signature is checked over the downloaded bytes before parsing, so nothing from an
         // unsigned or altered file is acted on.
-        if (!ReleaseSignature.Verify(json, signatureText, publicKeyPem ?? ReleasePublicKeyPem))
+        if (!ReleaseSignature.Verify(json, signatureText, publicKeyPem ?? ReleaseKeys.PublicKeyPem))
         {
             return string.IsNullOrWhiteSpace(signatureText)
                 ? "у манифеста нет подписи — файл положен не выпуском DORVILOR"
