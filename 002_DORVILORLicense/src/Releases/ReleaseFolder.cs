@@ -47,7 +47,7 @@ public static class ReleaseFolder
 
             // A missing signature comes back as null, and Check then reports the manifest as
             // unsigned.
-            var sig = await GetBytesAsync(FileUrl(manifestName + ReleaseFolder.SignatureExtension), 4096, ct).ConfigureAwait(false);
+            var sig = await GetBytesAsync(FileUrl(manifestName + SignatureExtension), 4096, ct).ConfigureAwait(false);
             return (json, sig is null ? null : Encoding.UTF8.GetString(sig), null);
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)

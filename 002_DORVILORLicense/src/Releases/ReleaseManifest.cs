@@ -127,19 +127,19 @@ public static class ReleaseProducts
     /// </summary>
     public static string Title(string product) => product switch
     {
-        ReleaseProducts.DorvilorId => "DORVILOR ID",
-        ReleaseProducts.KktModule => "модуль ККТ",
-        ReleaseProducts.ScannerModule => "модуль DORVILOR Scanner",
-        ReleaseProducts.Mars => "MARS",
+        DorvilorId => "DORVILOR ID",
+        KktModule => "модуль ККТ",
+        ScannerModule => "модуль DORVILOR Scanner",
+        Mars => "MARS",
         _ => product,
     };
 
     /// <summary>Все известные product-label.</summary>
     public static readonly string[] All =
     [
-        ReleaseProducts.DorvilorId,
-        ReleaseProducts.KktModule,
-        ReleaseProducts.ScannerModule,
-        ReleaseProducts.Mars,
+        DorvilorId,
+        KktModule,
+        ScannerModule,
+        Mars,
     ];
 }
