@@ -49,7 +49,7 @@ public static class CommandSignature
 
         // Raw minus "KTOP1." leaves two dot-separated parts. With the signature that makes exactly
         // the three parts Verify splits on.
-        return Prefix + permit.Raw["KTOP1.".Length..] + '.' + OperatorPermit.B64(signature);
+        return Prefix + permit.Raw[OperatorPermit.Prefix.Length..] + '.' + OperatorPermit.B64(signature);
     }
 
     /// <summary>
