@@ -77,7 +77,7 @@ public static class ReleaseCatalog
             [Fields[1]] = version,
             [Fields[2]] = rollback ? "1" : "0",
             [Fields[3]] = who,
-            [Fields[4]] = ReleaseSignature.Today(),
+            [Fields[4]] = ReleaseSignature.Now(),
             [Fields[5]] = note,
         };
         var row = await sheets.FindRowAsync(Sheet, Fields[0], product);

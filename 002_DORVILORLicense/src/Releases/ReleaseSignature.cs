@@ -53,5 +53,5 @@ public static class ReleaseSignature
     }
 
     /// <summary>Текущие дата и время в формате таблицы посредника.</summary>
-    public static string Today() => DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+    public static string Now() => DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
 }
