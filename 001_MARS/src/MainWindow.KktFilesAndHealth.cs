@@ -33,9 +33,9 @@ public partial class MainWindow
         var (paramCount, formatError) = InspectSettingsFile(json);
         if (formatError != null)
             return new KktDialog.KktAnswer(false, formatError); // не копаем чужой/битый файл в обменной таблице
-        if (json.Length > 45000)
+        if (json.Length > MarsSheetsSync.KktPayloadLimit)
             return new KktDialog.KktAnswer(false,
-                $"Файл слишком велик для передачи ({json.Length} символов при пределе {45000}). Запишите его на кассе через окно ККТ по RustDesk.");
+                $"Файл слишком велик для передачи ({json.Length} символов при пределе {MarsSheetsSync.KktPayloadLimit}). Запишите его на кассе через окно ККТ по RustDesk.");
 
         _kktDialog?.ReportProgress($"Передаю файл на кассу ({paramCount} настроек)…");
         if (!await GetOrCreateSync().WriteKktPayloadAsync(machine, KktImport, json))

@@ -118,7 +118,7 @@ public partial class MainWindow : Window
         Loaded += MainWindow_Loaded;
         // The null-conditional covers a window closed before any sync object was created.
         Closed += (_, _) => _sheetsSync?.Dispose();
-        _autoRefresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(10) };
+        _autoRefresh = new DispatcherTimer { Interval = TimeSpan.FromSeconds(LiveRefreshSeconds) };
         // SafeRefreshAsync discards errors, so a failing tick cannot escape through this async
         // event handler.
         _autoRefresh.Tick += async (_, _) => await SafeRefreshAsync();

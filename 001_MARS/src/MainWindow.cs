@@ -112,8 +112,8 @@ public partial class MainWindow
         NorlalorBusinessCombo.ItemsSource = new[]
         {
             new NorlalorBusinessItem { Name = "Все бизнесы", Businesses = NorlalorBusiness.Both },
-            new NorlalorBusinessItem { Name = "Додо Пицца", Businesses = new HashSet<int> { 0 } },
-            new NorlalorBusinessItem { Name = "Дринкит", Businesses = new HashSet<int> { 1 } }
+            new NorlalorBusinessItem { Name = "Додо Пицца", Businesses = new HashSet<int> { NorlalorBusiness.NorlalorPizza } },
+            new NorlalorBusinessItem { Name = "Дринкит", Businesses = new HashSet<int> { NorlalorBusiness.Drinkit } }
         };
         NorlalorBusinessCombo.SelectedIndex = 0;
 
