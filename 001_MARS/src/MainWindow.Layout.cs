@@ -166,7 +166,7 @@ public partial class MainWindow
             return;
         }
 
-        var duration = TimeSpan.FromMilliseconds(FlyoutWidth);
+        var duration = TimeSpan.FromMilliseconds(300);
         FilterFlyout.BeginAnimation(WidthProperty, new System.Windows.Media.Animation.DoubleAnimation(
             target, duration)
         {
