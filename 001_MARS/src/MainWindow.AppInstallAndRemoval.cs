@@ -188,10 +188,9 @@ public partial class MainWindow : Window
                 var j = plan[i];
                 var prefix = plan.Count > 1 ? $"[{i + 1} из {plan.Count}] " : "";
                 SetSchedStatus(Brushes.Goldenrod, prefix + "Отправляю команду на удаление «" + j.Name + "»…");
-                var name = j.Name;
                 var r = await SendAndWaitAsync(machine, j.Cmd, TimeSpan.FromMinutes(25), true, null,
                     t => SchedStatusText.Text = prefix + t, default, true);
-                results.Add((name, r));
+                results.Add((j.Name, r));
             }
 
             SetSchedStatus(Brushes.Goldenrod, "Проверяю по свежему списку программ…");

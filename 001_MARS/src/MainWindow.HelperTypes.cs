@@ -124,8 +124,7 @@ public partial class MainWindow : Window
 
         internal bool IsSelectedNetworkItem(MARS.MainWindow.FilterItem i)
         {
-            Guid? id = i.Id;
-            return id.HasValue && MainWindow.SameNetwork(i.Name, this.owner._filterNetwork);
+            return i.Id.HasValue && MainWindow.SameNetwork(i.Name, this.owner._filterNetwork);
         }
 
         internal bool ClientInSelectedNetwork(MARS.Models.Client c)
@@ -133,16 +132,14 @@ public partial class MainWindow : Window
             MARS.MainWindow.ClientNetworkCheck check = new MARS.MainWindow.ClientNetworkCheck();
             check.scope = this;
             check.client = c;
-            return this.owner._filterNetwork == null || this.owner._pizzaSites.Any(new Func<MARS.Models.Site, bool>(check.Belongs));
+            return this.owner._filterNetwork == null || this.owner._pizzaSites.Any(check.Belongs);
         }
 
         internal bool ClientMatchesSearch(MARS.Models.Client c) => MainWindow.MatchesSearch(c.Name, this.owner._clientSearch);
 
         internal bool IsSelectedClientItem(MARS.MainWindow.FilterItem i)
         {
-            Guid? nullable1 = i.Id;
-            Guid? nullable2 = this.owner._filterClientId;
-            return nullable1.HasValue == nullable2.HasValue && (!nullable1.HasValue || nullable1.GetValueOrDefault() == nullable2.GetValueOrDefault());
+            return i.Id == this.owner._filterClientId;
         }
     }
 
@@ -169,9 +166,7 @@ public partial class MainWindow : Window
 
         internal bool IsKeptSiteItem(MARS.MainWindow.FilterItem i)
         {
-            Guid? id = i.Id;
-            Guid? nullable = this.keepSite;
-            return id.HasValue == nullable.HasValue && (!id.HasValue || id.GetValueOrDefault() == nullable.GetValueOrDefault());
+            return i.Id == this.keepSite;
         }
     }
 

@@ -89,7 +89,6 @@ namespace MARS
             }
             if (TryCut(text, "KKTSCAN:", out string scan))
             {
-                _ = ParsePairs(scan);
                 var found = ParseRepeated(scan, "dev").Select(d => d.Split('~')).Select(f => new KktDialog.FoundKkm(Field(f, 0) + ":" + Field(f, 1), Field(f, 2), Field(f, 3))).ToList();
                 return new KktDialog.KktAnswer(true, found.Count > 0 ? $"В сети найдено ККМ: {found.Count}." : "ККМ в сети не найдено — касса подключена по USB, выключена или в другой подсети.", Found: found);
             }

@@ -49,8 +49,7 @@ namespace MARS
                 Foreground = Brushes.WhiteSmoke,
             });
             var options = new List<RadioButton>();
-            var list = KktFollowUps;
-            foreach (var f in list)
+            foreach (var f in KktFollowUps)
             {
                 if (many && f.Then.StartsWith("shift-", StringComparison.Ordinal))
                     continue; // массово действия со сменой не предлагаются

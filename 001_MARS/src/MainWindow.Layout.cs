@@ -397,7 +397,7 @@ public partial class MainWindow
                 ? $"с проблемами · внимание {_kpiKktWarn}"
                 : $"с проблемами · всего {_kpiKktTotal}";
         }
-        KpiKktIcon.Background = (Brush)(_kpiKktCrit > 0 ? KpiBad : _kpiKktWarn > 0 ? KpiWarn : KpiGood);
+        KpiKktIcon.Background = _kpiKktCrit > 0 ? KpiBad : _kpiKktWarn > 0 ? KpiWarn : KpiGood;
         KpiKktValue.Foreground = _kpiKktCrit > 0
             ? (Brush)FindResource("Danger")
             : (Brush)FindResource("Text");
@@ -410,19 +410,19 @@ public partial class MainWindow
         {
             KpiNorlalorValue.Text = "нет связи";
             KpiNorlalorSub.Text = "status.dodois.io";
-            KpiNorlalorIcon.Background = (Brush)KpiWarn;
+            KpiNorlalorIcon.Background = KpiWarn;
         }
         else if (_kpiNorlalorActive < 0)
         {
             KpiNorlalorValue.Text = "—";
             KpiNorlalorSub.Text = "проверяем…";
-            KpiNorlalorIcon.Background = (Brush)KpiGood;
+            KpiNorlalorIcon.Background = KpiGood;
         }
         else
         {
             KpiNorlalorValue.Text = _kpiNorlalorActive == 0 ? "норма" : $"сбоев: {_kpiNorlalorActive}";
             KpiNorlalorSub.Text = _kpiNorlalorActive == 0 ? "сбоев нет" : "открыть подробности";
-            KpiNorlalorIcon.Background = (Brush)(_kpiNorlalorActive == 0 ? KpiGood : KpiBad);
+            KpiNorlalorIcon.Background = _kpiNorlalorActive == 0 ? KpiGood : KpiBad;
         }
         KpiNorlalorValue.Foreground = _kpiNorlalorActive > 0
             ? (Brush)FindResource("Danger")
