@@ -198,7 +198,7 @@ public partial class MainWindow : Window
             var freshList = fresh == null ? null : ParseAppsResponse(fresh);
             bool moreFollow = fresh?.Contains("|…") ?? false;
             var report = new List<(string title, bool ok, string info)>();
-            var navRemoved = new List<string>();
+            var leftoverEntries = new List<string>();
             foreach (var (name, reply) in results)
             {
                 if (reply == null) { report.Add((name, false, "агент не сообщил результат — возможно, деинсталлятор ждёт подтверждения на экране (RustDesk)")); continue; }
@@ -215,16 +215,16 @@ public partial class MainWindow : Window
                     ? "удалена — подтверждено свежим списком программ"
                     : "НЕ удалена, осталась в списке. Ответ агента: " + reply));
                 if (!removed && reply.Contains("файлы программы удалены", StringComparison.OrdinalIgnoreCase))
-                    navRemoved.Add(name);
+                    leftoverEntries.Add(name);
             }
             ShowBatchReport(d.Name, "удаление", "удаление завершено", report);
-            if (navRemoved.Count > 0 && MarsMessage.Show(
-                    $"Файлов этих программ на машине уже нет, но они остались в списке установленных:\n\n" + string.Join("\n", navRemoved.Select(n => "• " + n))
+            if (leftoverEntries.Count > 0 && MarsMessage.Show(
+                    $"Файлов этих программ на машине уже нет, но они остались в списке установленных:\n\n" + string.Join("\n", leftoverEntries.Select(n => "• " + n))
                     + "\n\nУбрать эти записи из списка?",
                     "MARS — остались записи в списке", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 var cleanup = new List<(string title, bool ok, string info)>();
-                foreach (var n in navRemoved)
+                foreach (var n in leftoverEntries)
                 {
                     SetSchedStatus(Brushes.Goldenrod, "Убираю запись «" + n + "» из списка программ…");
                     var rr = await SendAndWaitAsync(machine, "removeentry:" + n, TimeSpan.FromMinutes(3), progress: null);

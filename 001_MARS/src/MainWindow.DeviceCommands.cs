@@ -112,9 +112,9 @@ namespace MARS
             string? current = _pizzaAgents.FirstOrDefault(a =>
                 string.Equals(a.MachineName, dev.MachineName, StringComparison.OrdinalIgnoreCase))?.Version;
 
-            var (release, cancelled) = await PickFromReleasesAsync("ktoid", dev.Name, current,
+            var (release, useFallback) = await PickFromReleasesAsync("ktoid", dev.Name, current,
                 t => SetSchedStatus(Brushes.Goldenrod, t));
-            if (release == null && !cancelled)
+            if (release == null && !useFallback)
             {
                 SetSchedStatus(Brushes.Gray, "");
                 return;

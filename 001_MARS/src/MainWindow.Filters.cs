@@ -80,11 +80,11 @@ namespace MARS
             {
                 new() { Id = null, Name = "Все сети" }
             };
-            var clientById0 = _pizzaClients.ToDictionary(c => c.Id);
+            var clientById = _pizzaClients.ToDictionary(c => c.Id);
             networks.AddRange(_pizzaSites
               .Where(s => !string.IsNullOrWhiteSpace(s.Network))
               .GroupBy(s => s.Network.Trim(), StringComparer.OrdinalIgnoreCase)
-              .Where(g => _selectedBrand == "all" || NetworkBrandMatches(g, clientById0, _selectedBrand))
+              .Where(g => _selectedBrand == "all" || NetworkBrandMatches(g, clientById, _selectedBrand))
               .Select(g => g.Key).OrderBy(n => n, NaturalComparer.Instance)
               .Select(n => new FilterItem { Id = Guid.Empty, Name = n }));
             FilterNetworkCombo.ItemsSource = networks;

@@ -75,10 +75,10 @@ namespace MARS
             {
                 var tp = ParsePairs(toi);
                 bool found = Value(tp, "found") == "1";
-                string div = Value(tp, "code"), note = Value(tp, "note");
+                string code = Value(tp, "code"), note = Value(tp, "note");
                 return new KktDialog.KktAnswer(true,
-                    found ? $"Код от туалета на кассе: «{div}» ({note})" : Capitalize(note.Length > 0 ? note : "кода от туалета в клише нет."),
-                    ToiletCode: found ? div : null);
+                    found ? $"Код от туалета на кассе: «{code}» ({note})" : Capitalize(note.Length > 0 ? note : "кода от туалета в клише нет."),
+                    ToiletCode: found ? code : null);
             }
             if (TryCut(text, "KKTLICENSES:", out string lic))
             {

@@ -313,13 +313,13 @@ namespace MARS
             tpl.VisualTree = sp;
             list.ItemTemplate = tpl;
 
-            var box2 = new Border
+            var listBorder = new Border
             {
                 Background = Brush("Panel"), BorderBrush = Brush("Border"), BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(8), Padding = new Thickness(4)
             };
             var inner = new Grid(); inner.Children.Add(list); inner.Children.Add(empty);
-            box2.Child = inner;
+            listBorder.Child = inner;
 
             var root = new Grid();
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
@@ -329,7 +329,7 @@ namespace MARS
             var rootInner = new DockPanel { Margin = new Thickness(20, 6, 20, 20) };
             DockPanel.SetDock(box, Dock.Top);
             DockPanel.SetDock(help, Dock.Top);
-            rootInner.Children.Add(box); rootInner.Children.Add(help); rootInner.Children.Add(box2);
+            rootInner.Children.Add(box); rootInner.Children.Add(help); rootInner.Children.Add(listBorder);
             Grid.SetRow(rootInner, 1);
             root.Children.Add(rootInner);
             win.Content = root;

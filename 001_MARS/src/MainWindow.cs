@@ -313,8 +313,8 @@ public partial class MainWindow
     private async void SchedCloseCashProgram_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button btn || btn.Tag is not string key || !CashPrograms.TryGetValue(key, out var program)) return;
-        await RunBusyAsync("Закрыть " + program.Item1, () => SchedCashProgramAsync(btn, "Закрываю «" + program.Item1 + "»",
-            name => $"Закрыть «{program.Item1}» на «{name}»?\n\n{program.Item2}\n\n"
+        await RunBusyAsync("Закрыть " + program.Human, () => SchedCashProgramAsync(btn, "Закрываю «" + program.Human + "»",
+            name => $"Закрыть «{program.Human}» на «{name}»?\n\n{program.Warn}\n\n"
                     + "Обратно запускать придётся руками (по RustDesk или перезагрузкой).",
             "kkt:close-holders|" + key));
     }
