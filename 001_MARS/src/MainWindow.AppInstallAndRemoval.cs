@@ -139,7 +139,7 @@ public partial class MainWindow : Window
     private bool BatchCancelRequested() => _batchCancel;
 
     /// <summary>Запросить у агента реальный список программ, отметить нужные — удалить через агента и проверить по свежему списку.</summary>
-    private async Task OnTechRemoveApp()
+    private async Task SchedUninstallAppAsync()
     {
         if (_schedDevice == null || _listAppsBusy) return;
         var d = _schedDevice;

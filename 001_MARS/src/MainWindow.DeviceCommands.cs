@@ -223,7 +223,7 @@ namespace MARS
         }
 
         private async void SchedUninstallApp_Click(object sender, RoutedEventArgs e)
-            => await RunBusyAsync("Удаление ПО", OnTechRemoveApp);
+            => await RunBusyAsync("Удаление ПО", SchedUninstallAppAsync);
 
         // Статус действия со вкладки «Агенты».
         private void SetSchedStatus(Brush color, string text)
