@@ -106,8 +106,8 @@ public partial class MainWindow
                                 op.Length > 0 ? op : type);
                 // сумму показываем как на чеке — с копейками и знаком рубля
                 var total = Str(ch, "total");
-                if (decimal.TryParse(total.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var kop))
-                    total = (kop).ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
+                if (decimal.TryParse(total.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount))
+                    total = amount.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
                 list.Add(new KktDialog.CheckInfo(Str(ch, "documentNumber"), Str(ch, "dateTime"), typeRu, total));
             }
         }
