@@ -33,9 +33,9 @@ public partial class MainWindow
         var (paramCount, formatError) = InspectSettingsFile(json);
         if (formatError != null)
             return new KktDialog.KktAnswer(false, formatError); // не копаем чужой/битый файл в обменной таблице
-        if (json.Length > 45000)
+        if (json.Length > MarsSheetsSync.KktPayloadLimit)
             return new KktDialog.KktAnswer(false,
-                $"Файл слишком велик для передачи ({json.Length} символов при пределе {45000}). Запишите его на кассе через окно ККТ по RustDesk.");
+                $"Файл слишком велик для передачи ({json.Length} символов при пределе {MarsSheetsSync.KktPayloadLimit}). Запишите его на кассе через окно ККТ по RustDesk.");
 
         _kktDialog?.ReportProgress($"Передаю файл на кассу ({paramCount} настроек)…");
         if (!await GetOrCreateSync().WriteKktPayloadAsync(machine, KktImport, json))
@@ -106,8 +106,8 @@ public partial class MainWindow
                                 op.Length > 0 ? op : type);
                 // сумму показываем как на чеке — с копейками и знаком рубля
                 var total = Str(ch, "total");
-                if (decimal.TryParse(total.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var kop))
-                    total = (kop).ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
+                if (decimal.TryParse(total.Replace(',', '.'), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var amount))
+                    total = amount.ToString("N2", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")) + " ₽";
                 list.Add(new KktDialog.CheckInfo(Str(ch, "documentNumber"), Str(ch, "dateTime"), typeRu, total));
             }
         }

@@ -75,10 +75,10 @@ namespace MARS
             {
                 var tp = ParsePairs(toi);
                 bool found = Value(tp, "found") == "1";
-                string div = Value(tp, "code"), note = Value(tp, "note");
+                string code = Value(tp, "code"), note = Value(tp, "note");
                 return new KktDialog.KktAnswer(true,
-                    found ? $"Код от туалета на кассе: «{div}» ({note})" : Capitalize(note.Length > 0 ? note : "кода от туалета в клише нет."),
-                    ToiletCode: found ? div : null);
+                    found ? $"Код от туалета на кассе: «{code}» ({note})" : Capitalize(note.Length > 0 ? note : "кода от туалета в клише нет."),
+                    ToiletCode: found ? code : null);
             }
             if (TryCut(text, "KKTLICENSES:", out string lic))
             {
@@ -89,7 +89,6 @@ namespace MARS
             }
             if (TryCut(text, "KKTSCAN:", out string scan))
             {
-                _ = ParsePairs(scan);
                 var found = ParseRepeated(scan, "dev").Select(d => d.Split('~')).Select(f => new KktDialog.FoundKkm(Field(f, 0) + ":" + Field(f, 1), Field(f, 2), Field(f, 3))).ToList();
                 return new KktDialog.KktAnswer(true, found.Count > 0 ? $"В сети найдено ККМ: {found.Count}." : "ККМ в сети не найдено — касса подключена по USB, выключена или в другой подсети.", Found: found);
             }
