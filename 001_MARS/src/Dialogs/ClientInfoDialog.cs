@@ -120,12 +120,12 @@ public partial class ClientInfoDialog : Window
     private void PassportNavToggle_Click(object sender, RoutedEventArgs e)
     {
         // Навигация по разделам паспорта сворачивается в узкую полоску с кнопками и разворачивается обратно.
-        var keepOpen = PassportNavFull.Visibility == Visibility.Visible;
-        PassportNavFull.Visibility = keepOpen ? Visibility.Collapsed : Visibility.Visible;
-        PassportNavRail.Visibility = keepOpen ? Visibility.Visible : Visibility.Collapsed;
-        PassportNavColumn.Width = new GridLength(keepOpen ? 58 : 245);
-        PassportNavCard.Padding = new Thickness(keepOpen ? 6 : 10);
-        PassportNavCard.Margin = new Thickness(0, 0, keepOpen ? 10 : 14, 0);
+        var collapse = PassportNavFull.Visibility == Visibility.Visible;
+        PassportNavFull.Visibility = collapse ? Visibility.Collapsed : Visibility.Visible;
+        PassportNavRail.Visibility = collapse ? Visibility.Visible : Visibility.Collapsed;
+        PassportNavColumn.Width = new GridLength(collapse ? 58 : 245);
+        PassportNavCard.Padding = new Thickness(collapse ? 6 : 10);
+        PassportNavCard.Margin = new Thickness(0, 0, collapse ? 10 : 14, 0);
     }
 
     /// <summary>Свернуть навигацию в полоску, если она развёрнута.</summary>

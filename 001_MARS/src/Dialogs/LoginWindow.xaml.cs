@@ -103,10 +103,10 @@ namespace MARS.Dialogs
             string login = LoginBox.Text.Trim();
             string password = PasswordBox.Password;
 
-            string? input = LoginRules.InputProblem(login, password);
-            if (input != null)
+            string? problem = LoginRules.InputProblem(login, password);
+            if (problem != null)
             {
-                ShowError(input);
+                ShowError(problem);
                 return;
             }
 

@@ -214,8 +214,8 @@ namespace MARS.Dialogs
             
             try
             {
-                var error = await _keyboard(show);
-                SetStatus(error ?? "Агент не ответил. Экранную клавиатуру показывает только запущенное окно DORVILOR ID в сессии пользователя — проверьте, что оно работает.");
+                var reply = await _keyboard(show);
+                SetStatus(reply ?? "Агент не ответил. Экранную клавиатуру показывает только запущенное окно DORVILOR ID в сессии пользователя — проверьте, что оно работает.");
             }
             catch (Exception ex)
             {
@@ -238,8 +238,8 @@ namespace MARS.Dialogs
             
             try
             {
-                var error = await _applyTimeout(kind, option.Minutes);
-                SetStatus(error ?? "Агент не ответил. Команда останется в очереди до включения машины.");
+                var reply = await _applyTimeout(kind, option.Minutes);
+                SetStatus(reply ?? "Агент не ответил. Команда останется в очереди до включения машины.");
             }
             catch (Exception ex)
             {
@@ -279,8 +279,8 @@ namespace MARS.Dialogs
             
             try
             {
-                var error = await _sleepNow();
-                SetStatus(error ?? "Агент не ответил. Команда останется в очереди до включения машины.");
+                var reply = await _sleepNow();
+                SetStatus(reply ?? "Агент не ответил. Команда останется в очереди до включения машины.");
             }
             catch (Exception ex)
             {
@@ -318,8 +318,8 @@ namespace MARS.Dialogs
             SetBusy(true, $"Отправляю на машину: «{label}» — {(wanted ? "включить" : "выключить")}…");
             try
             {
-                var error = await _apply(id, wanted);
-                SetStatus(error ?? "Агент не ответил. Команда останется в очереди до включения машины.");
+                var reply = await _apply(id, wanted);
+                SetStatus(reply ?? "Агент не ответил. Команда останется в очереди до включения машины.");
             }
             catch (Exception ex)
             {
