@@ -40,8 +40,8 @@ public partial class SelectInstalledAppDialog : Window
 
     void UpdateCount(string filter, int shown)
     {
-        var b = string.IsNullOrWhiteSpace(filter) ? $"Всего: {_all.Count}" : $"Найдено: {shown} из {_all.Count}";
-        CountText.Text = $"{b} · отмечено: {_checked.Count}";
+        var baseText = string.IsNullOrWhiteSpace(filter) ? $"Всего: {_all.Count}" : $"Найдено: {shown} из {_all.Count}";
+        CountText.Text = $"{baseText} · отмечено: {_checked.Count}";
     }
 
     void AppList_SelectionChanged(object sender, SelectionChangedEventArgs e)
