@@ -11,7 +11,7 @@ namespace MARS.Dialogs;
 /// <summary>Добавление устройства: тип, название, RustDesk ID, MachineName.</summary>
 public partial class AddDeviceDialog : Window
 {
-    public string DeviceType { get; private set; } = "restaurant_cash";
+    public string DeviceType { get; private set; } = Constants.DeviceTypes.RestaurantCash;
     public string DeviceName { get; private set; } = "";
     public string? MachineName { get; private set; }
     public string? RustDeskId { get; private set; }
