@@ -144,7 +144,7 @@ namespace MARS.Dialogs
             }
             if (buttons.Children.Count > 0) stack.Children.Add(buttons);
 
-            var border = new Border
+            return new Border
             {
                 Background = (System.Windows.Media.Brush)FindResource("Panel"),
                 BorderBrush = (System.Windows.Media.Brush)FindResource("Border"),
@@ -152,7 +152,6 @@ namespace MARS.Dialogs
                 Padding = new Thickness(16, 12, 16, 14), Margin = new Thickness(0, 0, 0, 12),
                 Child = stack
             };
-            return border;
         }
 
         private void AddLine(Panel panel, string label, string value, string colorKey)
