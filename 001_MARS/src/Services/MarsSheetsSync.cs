@@ -799,11 +799,11 @@ public sealed class MarsSheetsSync : IDisposable
         if (rows == null) return result;
         foreach (var r in rows)
         {
-            var name = Get(r, 0);
-            if (string.IsNullOrWhiteSpace(name)) continue;
+            var idStr = Get(r, 0);
+            if (string.IsNullOrWhiteSpace(idStr)) continue;
             result.Add(new Client
             {
-                Id = Guid.TryParse(name, out var g) ? g : Guid.NewGuid(),
+                Id = Guid.TryParse(idStr, out var g) ? g : Guid.NewGuid(),
                 Name = Get(r, 1),
                 Inn = Blank(Get(r, 2)),
             });

@@ -201,12 +201,12 @@ public static class WorkListObjectsImport
         // иначе по имени, но только если в базе одна одноимённая запись.
         var matched = new Site?[rows.Count];
         var claimed = new HashSet<Guid>();
-        var byPassport = sites.ToDictionary(s => s.Id);
+        var sitesById = sites.ToDictionary(s => s.Id);
         var idToSite = new Dictionary<string, Site>(StringComparer.OrdinalIgnoreCase);
         foreach (var (id, p) in passports)
         {
             var externalId = p.ObjectField("ID объекта");
-            if (externalId != null && byPassport.TryGetValue(id, out var s)) idToSite.TryAdd(externalId, s);
+            if (externalId != null && sitesById.TryGetValue(id, out var s)) idToSite.TryAdd(externalId, s);
         }
         for (var i = 0; i < rows.Count; i++)
         {
@@ -223,14 +223,14 @@ public static class WorkListObjectsImport
         }
 
         // Остальные — по имени без префиксов сети и города, если совпадение однозначно.
-        var byAddress = sites.Where(s => !claimed.Contains(s.Id))
+        var byNoCityKey = sites.Where(s => !claimed.Contains(s.Id))
             .GroupBy(s => (IsSolrilorName(s.Name), NoCityKey(s.Name)))
             .ToDictionary(g => g.Key, g => g.ToList());
         foreach (var g in Enumerable.Range(0, rows.Count).Where(i => matched[i] == null)
                      .GroupBy(i => (rows[i].IsSolrilor, NoCityKey(rows[i].SiteName))))
         {
             var (key, idx) = (g.Key, g.ToList());
-            if (idx.Count != 1 || key.Item2.Length == 0 || !byAddress.TryGetValue(key, out var one) || one.Count != 1) continue;
+            if (idx.Count != 1 || key.Item2.Length == 0 || !byNoCityKey.TryGetValue(key, out var one) || one.Count != 1) continue;
             matched[idx[0]] = one[0];
             claimed.Add(one[0].Id);
         }
