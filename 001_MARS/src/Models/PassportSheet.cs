@@ -85,7 +85,7 @@ public static class PassportSheet
     public static SitePassport Parse(IList<IList<object>> rows)
     {
         var passport = new SitePassport();
-        var object1 = new Dictionary<string, string>();
+        var objectFields = new Dictionary<string, string>();
         var access = new Dictionary<string, string[]>();
         var tables = new Dictionary<string, List<string[]>>();
         var blocks = new List<Block>{new() {Key = "object", Start = 0, End = 6}, new() {Key = "access", Start = 6}};
@@ -113,14 +113,14 @@ public static class PassportSheet
                     continue;
                 switch (block.Key)
                 {
-                    case "object": ParseObjectRow(slice, object1); break;
+                    case "object": ParseObjectRow(slice, objectFields); break;
                     case "access": ParseAccessRow(slice, access); break;
                     default: ParseTableRow(block, slice, tables); break; // прочие разделы — таблицы по шапке
                 }
             }
         }
-        if (object1.Count > 0)
-            passport.Data["object"] = object1.Select(p => new[] {p.Key, p.Value}).ToList();
+        if (objectFields.Count > 0)
+            passport.Data["object"] = objectFields.Select(p => new[] {p.Key, p.Value}).ToList();
         if (access.Count > 0)
             passport.Data["access"] = access.Values.ToList();
         foreach (var (key, data) in tables)
