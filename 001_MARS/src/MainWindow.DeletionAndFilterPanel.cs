@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using MARS.Core;
 using MARS.Models;
 using MARS.Services;
 using MARS.UI;

@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using DORVILOR.License;
 using DORVILOR.License.Commands;
-using Log = MARS.Core.Logger;
 
 namespace MARS.Services;
 public static class OperatorAccess
